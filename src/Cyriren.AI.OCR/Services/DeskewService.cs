@@ -1,0 +1,13 @@
+namespace Cyriren.AI.OCR.Services;
+
+using OpenCvSharp;
+using static Helper.Helper;
+
+/// <summary>
+/// Record representing the result of deskewing an image
+/// </summary>
+internal record DeskewResult
+{
+    public required Mat Image { get; init; }       // The deskewed image
+    public float Angle { get; init; }       // The detected skew angle
+}
