@@ -1,6 +1,6 @@
 namespace Cyriren.AI.OCR.Recognizer;
 
-public abstract record RecognitionParametersConfig
+public record RecognitionParametersConfig
 {
     public int[] InputShape { get; init; } = [32, 256];
     public string[] Alphabets { get; init; } = [];

@@ -1,5 +1,5 @@
 using System.Collections.Frozen;
-using ExtensionMethods = Cyriren.AI.OCR.Correspondence.ExtensionMethods;
+using ExtensionMethods = Cyriren.AI.OCR.ExtensionMethods;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
 using Cyriren.AI.OCR.Correspondence.Detector;

@@ -56,7 +56,7 @@ public class LlavaInteractiveModeExecute
         using LLamaWeights model = await LLamaWeights.LoadFromFileAsync(parameters);
         using var context = model.CreateContext(parameters);
         // Llava Init
-        using var clipModel = await LLavaWeights.LoadFromFileAsync(multiModalProj);
+        using var clipModel = await MtmdWeights.LoadFromFileAsync(multiModalProj, model, LLama.Native.MtmdContextParams.Default());
         
         var ex = new InteractiveExecutor(context, clipModel);
 

@@ -1,7 +1,6 @@
 namespace Cyriren.AI.OCR.Services;
 
 using OpenCvSharp;
-using static Helper.Helper;
 
 /// <summary>
 /// Record representing the result of deskewing an image

@@ -36,7 +36,7 @@ internal class ImageDeskewer : IImageDeskewer
                 Angle = 0.0f
             };
         var list2 = ((IEnumerable<double>) list1.Select<Point[], double>((Func<Point[], double>) (points => Cv2.ContourArea((IEnumerable<Point>) points, false))).OrderBy<double, double>((Func<double, double>) (a => a))).ToList<double>();
-        var mean = list2.Average<double>();
+        var mean = list2.Average();
         var num4 = CalculateStd(list2, mean);
         var list3 = list1.Where<Point[]>((Func<Point[], bool>) (c =>
         {

@@ -80,13 +80,14 @@ internal static class ExtensionMethods
         return input;
     }
 
-    public static DenseTensor<float> ImageToTensorRGB(this Mat image, bool colorIndexBeforeSize = true)
+    public static DenseTensor<float> ImageToTensorRGB(this Mat image, bool colorIndexBeforeSize = true, bool normalize = true)
     {
-        return ImageToTensorRGB(new[] { image }, colorIndexBeforeSize);
+        return ImageToTensorRGB(new[] { image }, colorIndexBeforeSize, normalize);
     }
     
-    public static unsafe DenseTensor<float> ImageToTensorRGB(this Mat[] images, bool colorIndexBeforeSize = true)
+    public static unsafe DenseTensor<float> ImageToTensorRGB(this Mat[] images, bool colorIndexBeforeSize = true, bool normalize = true)
     {
+        var scale = normalize ? 255f : 1f;
         DenseTensor<float> result;
         if (colorIndexBeforeSize)
             result = new DenseTensor<float>([images.Length, 3, images[0].Height, images[0].Width], false);
@@ -118,13 +119,13 @@ internal static class ExtensionMethods
                     indices[heightIndex] = col;
 
                     indices[colorIndex] = 0;
-                    result[indices] = ptr[i + 2] / 255f;
+                    result[indices] = ptr[i + 2] / scale;
 
                     indices[colorIndex] = 1;
-                    result[indices] = ptr[i + 1] / 255f;
+                    result[indices] = ptr[i + 1] / scale;
 
                     indices[colorIndex] = 2;
-                    result[indices] = ptr[i] / 255f;
+                    result[indices] = ptr[i] / scale;
                 }
             }
         }

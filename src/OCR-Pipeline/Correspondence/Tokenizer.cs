@@ -25,7 +25,7 @@ namespace Cyriren.AI.OCR.Correspondence {
 
         public Tokenizer(System.IO.Stream modelStream)
         {
-            _sentencePiece = SentencePieceTokenizer.Create(modelStream, addBeginOfSentence: false,
+            _sentencePiece = SentencePieceTokenizer.Create(modelStream, addBeginningOfSentence: false,
                 addEndOfSentence: false);
         }
 

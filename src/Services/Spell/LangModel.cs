@@ -198,7 +198,7 @@ internal partial class LangModel
 
     public void Load(string modelFile)
     {
-        var modelBytes = File.ReadAllBytes(modelFile);
+        var modelBytes = Decompress(File.ReadAllBytes(modelFile));
         var json = Encoding.UTF8.GetString(modelBytes);
         var modelState = JsonSerializer.Deserialize<ModelState>(json);
 
@@ -258,6 +258,21 @@ internal partial class LangModel
             decoder.Code(inputStream, outputStream, inputStream.Length - inputStream.Position, uncompressedSize, null);
 
             outputStream.Position = 0;
+            return outputStream.ToArray();
+        }
+    }
+
+    private byte[] Compress(byte[] data)
+    {
+        using (var inputStream = new MemoryStream(data))
+        using (var outputStream = new MemoryStream())
+        {
+            var encoder = new SevenZip.Compression.LZMA.Encoder();
+            encoder.WriteCoderProperties(outputStream);
+            outputStream.Write(BitConverter.GetBytes((long)data.Length), 0, 8);
+
+            encoder.Code(inputStream, outputStream, data.Length, -1, null);
+
             return outputStream.ToArray();
         }
     }
