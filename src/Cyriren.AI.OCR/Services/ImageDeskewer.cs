@@ -54,7 +54,7 @@ internal class ImageDeskewer : IImageDeskewer
         }
         var list4 = ((IEnumerable<float>) list3.Select<Point[], float>((Func<Point[], float>) (c => {
             RotatedRect rotatedRect = Cv2.MinAreaRect((IEnumerable<Point>) c);
-            return rotatedRect.Size.Width < rotatedRect.Size.Height ? rotatedRect.Angle - 90f : rotatedRect.Angle;
+            return ((rotatedRect.Size.Width < rotatedRect.Size.Height ? rotatedRect.Angle - 90f : rotatedRect.Angle) + 270f) % 180f - 90f; // угол от -90 до 90 при любом соглашении MinAreaRect
         })).OrderBy<float, float>((Func<float, float>) (a => a))).ToList<float>();
         if (list4.Count == 0)
             return new DeskewResult()

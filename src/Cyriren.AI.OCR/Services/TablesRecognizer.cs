@@ -743,7 +743,7 @@ class TablesRecognizer : ITablesRecognizer
             int dX = p2.X - p1.X;
 
             double vSlope = dY != 0 && dX != 0 ? (double)dY / dX : 0;
-            double vIntercept = p1.X == 0 ? Math.Min(p1.Y, p2.Y) : p1.Y - vSlope * p1.X;
+            double vIntercept = p1.X == 0 ? p1.Y : p1.Y - vSlope * p1.X;
 
             foreach (var horizontal in horizontalLines)
             {
@@ -754,7 +754,7 @@ class TablesRecognizer : ITablesRecognizer
                 int dx = p_2.X - p_1.X;
 
                 double hSlope = dy != 0 && dx != 0 ? (double)dy / dx : 0;
-                double hIntercept = p_1.X == 0 ? Math.Min(p_1.Y, p_2.Y) : p_1.Y - hSlope * p_1.X;
+                double hIntercept = p_1.X == 0 ? p_1.Y : p_1.Y - hSlope * p_1.X; // линия проходит через (0, p_1.Y)
 
                 if (hSlope == 0 && vSlope == 0)
                 {
@@ -1090,7 +1090,7 @@ class TablesRecognizer : ITablesRecognizer
             var minCol = block.Min(c => c.col);
             var maxCol = block.Max(c => c.col);
 
-            mergedCellBounds.Add(((minRow, maxRow + 1), (minCol, maxCol + 1)));
+            mergedCellBounds.Add(((minRow, maxRow), (minCol, maxCol))); // последние строка и колонка включительно, как в Cell
 
             var topLeft_ = grid[minRow, minCol];
             var topRight_ = grid[minRow, maxCol + 1];

@@ -1,0 +1,16 @@
+// Программа заглушек: `Weights <папка>` пишет веса-заглушки; `Weights draw <текст.txt> <страница.png|jpg|pdf>` рисует страницу
+using Weights;
+
+if (args is ["draw", var textFile, var imageFile])
+{
+    using var page = StandInFont.DrawPage(File.ReadAllLines(textFile));
+    Pages.Save(page, imageFile);
+}
+else if (args is [var folder])
+{
+    StandInWeights.Write(folder);
+}
+else
+{
+    Console.WriteLine("Использование: Weights <папка> | Weights draw <текст.txt> <страница.png|jpg|pdf>");
+}
