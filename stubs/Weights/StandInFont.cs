@@ -77,4 +77,6 @@ public static class StandInFont
 
         return bitmap;
     }
+
+    public static float[] Range(int count) => Enumerable.Range(0, count).Select(i => (float)i).ToArray();
 }

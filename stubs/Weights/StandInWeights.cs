@@ -20,5 +20,8 @@ public static class StandInWeights
             TextRecognizer.Write(Recognizer(model.Path), " " + model.Parameters.Alphabets[0], 0, 256);
         var handWritten = config.HandWrittenModel.Parameters.Alphabets[0];
         TextRecognizer.Write(Recognizer(config.HandWrittenModel.Path), handWritten, handWritten.IndexOf('^'), 256, " #&^");
+
+        LetterModels.WriteNer(Path.Combine(folder, new Cyriren.AI.OCR.Correspondence.NerModelConfig().Path));
+        LetterModels.WriteSpell(Path.Combine(folder, "Services", "Spell", "Weights", "model_lzma"));
     }
 }

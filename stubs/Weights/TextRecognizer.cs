@@ -1,5 +1,6 @@
 // Заглушки обученных распознавателей (tw1/tw2/hw_rec_model, script_clf, mrz_rec_model).
-// Граф ONNX сравнивает изображение с эталонами символов шрифта заглушек (свёртка: +1 на чернилах эталона, 0 в полосе 1 px вокруг них, -1 на остальном фоне, делённые на число чернил)
+// Граф ONNX сравнивает изображение с эталонами символов шрифта заглушек: доля чернил эталона, покрытых чернилами
+// изображения (наполовину точно, наполовину с расширением на 1 px), минус чернила на фоне дальше 1 px от эталона
 // в каждой позиции x и при каждом малом сдвиге по вертикали; в каждом окне 13 px остаётся лучший символ,
 // если его оценка выше порога, иначе шаг пустой (blank). Выход — вероятности, как у обученной модели.
 using static Weights.StandInFont;
@@ -62,23 +63,32 @@ public static class TextRecognizer
     /// <summary>Оценки эталонов [N,C,1,T], лучшая оценка [N,1,1,T] и признак пика [N,1,1,T]</summary>
     static (string Scores, string Best, string Peak) Match(OnnxGraph g, string image, char?[] glyphs)
     {
-        var weights = new float[glyphs.Length * CellHeight * Advance];
+        var weights = new float[glyphs.Length * 2 * CellHeight * Advance];
         for (var c = 0; c < glyphs.Length; c++)
         {
             if (glyphs[c] is not { } ch)
                 continue;
             var glyph = Glyph(ch);
-            var ink = glyph.Cast<float>().Sum();
-            if (ink == 0)
+            var inkCount = glyph.Cast<float>().Sum();
+            if (inkCount == 0)
                 continue;
             for (var y = 0; y < CellHeight; y++)
                 for (var x = 0; x < Advance; x++)
-                    weights[(c * CellHeight + y) * Advance + x] = (glyph[y, x] > 0 ? 1 : Near(glyph, y, x) ? 0 : -1) / ink;
+                {
+                    weights[((c * 2) * CellHeight + y) * Advance + x] = glyph[y, x] / 2 / inkCount;
+                    weights[((c * 2 + 1) * CellHeight + y) * Advance + x] = (glyph[y, x] / 2 - (Near(glyph, y, x) ? 0 : 1)) / inkCount;
+                }
         }
 
-        var ink2 = g.Sub(g.Const(1f), image);
-        var conv = g.Op("Conv", [ink2, g.Const(weights, glyphs.Length, 1, CellHeight, Advance)], ("kernel_shape", new long[] { CellHeight, Advance }));
-        var scores = g.ReduceMax(conv, 2);
+        var ink = g.Sub(g.Const(1f), image);
+        var inks = g.Op("Concat", [g.MaxPool(ink, 3, 3), ink], ("axis", 1L));
+        var conv = g.Op("Conv", [inks, g.Const(weights, glyphs.Length, 2, CellHeight, Advance)], ("kernel_shape", new long[] { CellHeight, Advance }));
+        // сдвиг по вертикали — общий для соседних символов (±1 px от лучшего в окне 49 px): "у" не выдаёт себя за "У"
+        var offsets = 32 - CellHeight + 1;
+        var window = g.Op("AveragePool", [g.ReduceMax(conv, 1)], ("kernel_shape", new long[] { 1, 49 }), ("pads", new long[] { 0, 24, 0, 24 }));
+        var baseline = g.ToFloat(g.Op("ArgMax", [window], ("axis", 2L), ("keepdims", 1L)));
+        var near = g.Less(g.Op("Abs", g.Sub(g.Const(StandInFont.Range(offsets), 1, 1, offsets, 1), baseline)), g.Const(1.5f));
+        var scores = g.ReduceMax(g.Add(conv, g.Mul(g.Sub(near, g.Const(1f)), g.Const(10f))), 2);
         var best = g.ReduceMax(scores, 1);
         var peak = g.Mul(g.Equal(best, g.MaxPool(best, 1, 13)), g.Greater(best, g.Const(Threshold)));
         return (scores, best, peak);

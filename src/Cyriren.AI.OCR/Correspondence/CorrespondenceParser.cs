@@ -145,11 +145,11 @@ internal class CorrespondenceParser : ICorrespondenceParser
                 currWordId = -1;
             else if (tokenizedWordsAndWordIds.WordIds[i] != currWordId)
             {
-                wordNers.Add(_nerTypesMap[nerResults[i]]);
-
                 if (currWordId != tokenizedWordsAndWordIds.WordIds[i].Value - 1)
                     for (int j = currWordId + 1; j < tokenizedWordsAndWordIds.WordIds[i].Value; j++)
                         wordNers.Add(_nerTypesMap[0]);
+
+                wordNers.Add(_nerTypesMap[nerResults[i]]); // после пропущенных слов без токенов, чтобы теги не сдвигались
 
                 currWordId = tokenizedWordsAndWordIds.WordIds[i].Value;
             }
