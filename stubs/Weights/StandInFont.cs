@@ -1,5 +1,6 @@
 // Шрифт заглушек OCR: DejaVu Sans Mono 20 px без сглаживания, символ на каждые 12 px, чёрным по белому.
 // Этим же помощником рисуются эталоны символов для моделей-заглушек и страницы, которые им дают.
+using Cyriren.AI.OCR.FixDocuments.Categorizer;
 using SkiaSharp;
 
 namespace Weights;
@@ -79,4 +80,46 @@ public static class StandInFont
     }
 
     public static float[] Range(int count) => Enumerable.Range(0, count).Select(i => (float)i).ToArray();
+
+    /// <summary>
+    /// Нарисовать фото паспорта: белая карточка 632x462 на сером фоне 896x672, поля — строками на местах шаблона
+    /// rus_passport библиотеки (многострочное поле — слово на строку, поле с rotate — повёрнуто на 90°)
+    /// </summary>
+    public static SKBitmap DrawPassport(IReadOnlyDictionary<string, string> fields, bool upsideDown = false)
+    {
+        var pattern = FixDocumentsPatternsParser.ParseCsv("patterns_rel.csv").First(p => p.Name == "rus_passport");
+        using var card = new SKBitmap(632, 462);
+        using (var canvas = new SKCanvas(card))
+        {
+            canvas.Clear(SKColors.White);
+            foreach (var (name, value) in fields)
+            {
+                var field = pattern.Fields[name][0];
+                var (x, y) = ((int)Math.Round(field.X * card.Width), (int)Math.Round(field.Y * card.Height));
+                if (field.Rotate)
+                {
+                    canvas.Save();
+                    canvas.RotateDegrees(90, x, y);
+                    DrawText(canvas, value, x + 6, y - (LinePitch - CellHeight) / 2 - CellHeight + Ascent);
+                    canvas.Restore();
+                    continue;
+                }
+
+                var rows = field.Multirow ? value.Split(' ') : [value];
+                for (var r = 0; r < rows.Length; r++)
+                    DrawText(canvas, rows[r], x + 6, y + r * LinePitch + (LinePitch - CellHeight) / 2 + Ascent);
+            }
+        }
+
+        var photo = new SKBitmap(896, 672);
+        using (var canvas = new SKCanvas(photo))
+        {
+            canvas.Clear(new SKColor(80, 80, 80));
+            if (upsideDown)
+                canvas.RotateDegrees(180, 96 + card.Width / 2f, 96 + card.Height / 2f);
+            canvas.DrawBitmap(card, 96, 96);
+        }
+
+        return photo;
+    }
 }

@@ -46,7 +46,8 @@ public static class TextDetector
     /// <summary>Рамки слов изображения [1,1,H,W]: x-центр, y-центр, ширина, высота, оценка (каждая [bands*words])</summary>
     static string[] Boxes(OnnxGraph g, string image, int size, int bands, int words, bool transposed)
     {
-        var rows = g.Reshape(g.ReduceMax(image, 3), size);
+        // промежутки до 4 рядов внутри строки (точки Ё, кратка Й) не разрывают полосу
+        var rows = g.Reshape(g.MinPool(g.MaxPool(g.ReduceMax(image, 3), 5, 1), 5, 1), size);
         var rowStarts = g.Mul(rows, g.Sub(g.Const(1f), g.Previous(rows, 0, size, [1])));
         var label = g.Reshape(g.Mul(g.CumSum(rowStarts, 0), rows), 1, size);
         var band = g.Equal(label, g.Const(Range(1, bands), bands, 1));

@@ -21,8 +21,8 @@ public static class TextRecognizer
         string image;
         if (mrz)
         {
-            image = g.Op("Transpose", [g.Input("image_data", OnnxGraph.Float, 1, 32, width, 1)], ("perm", new long[] { 0, 3, 1, 2 }));
-            image = g.Add(image, g.Mul(g.ReduceSum(g.Input("field_data", OnnxGraph.Float, 1, 100, 2), 0, 1, 2), g.Const(0f)));
+            image = g.Op("Transpose", [g.Input("image_data", OnnxGraph.Float, 0, 32, width, 1)], ("perm", new long[] { 0, 3, 1, 2 }));
+            image = g.Add(image, g.Mul(g.ReduceSum(g.Input("field_data", OnnxGraph.Float, 0, 100, 2), 0, 1, 2), g.Const(0f)));
         }
         else
         {

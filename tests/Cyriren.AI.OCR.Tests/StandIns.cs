@@ -21,4 +21,13 @@ static class StandIns
         Weights.Pages.Save(page, path);
         return path;
     }
+
+    /// <summary>Нарисовать фото паспорта (поля по шаблону rus_passport) в папке заглушек</summary>
+    public static string DrawPassport(string name, Dictionary<string, string> fields, bool upsideDown = false)
+    {
+        var path = Path.Combine(Folder.Value, name);
+        using var photo = Weights.StandInFont.DrawPassport(fields, upsideDown);
+        Weights.Pages.Save(photo, path);
+        return path;
+    }
 }

@@ -137,7 +137,7 @@ internal class ImageLocalizer : IImageLocalizer
             for (int w = 0; w < inputShape.Width; w++)
             {
                 tensorIndex[2] = w;
-                mask.Set(h, w, rawPrediction.Argmax(3, tensorIndex));
+                mask.Set(h, w, (byte)rawPrediction.Argmax(3, tensorIndex)); // маска CV_8UC1: один байт на пиксель
             }
         }
 
