@@ -29,6 +29,7 @@ public static class StandInWeights
         TextRecognizer.Write(Path.Combine(folder, mrz.ModelPath), mrz.Parameters.Alphabets[0] + " ", mrz.Parameters.Alphabets[0].Length, mrz.Parameters.InputShape[1], mrz: true);
 
         LetterModels.WriteNer(Path.Combine(folder, new Cyriren.AI.OCR.Correspondence.NerModelConfig().Path));
+        ChatModels.Write(Path.Combine(folder, "Correspondence", "Weights", "qwen2.5-vl"));
         LetterModels.WriteSpell(Path.Combine(folder, "Services", "Spell", "Weights", "model_lzma"));
     }
 }

@@ -17,6 +17,7 @@ static class StandIns
     public static string Draw(string name, params string[] lines)
     {
         var path = Path.Combine(Folder.Value, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var page = Weights.StandInFont.DrawPage(lines);
         Weights.Pages.Save(page, path);
         return path;

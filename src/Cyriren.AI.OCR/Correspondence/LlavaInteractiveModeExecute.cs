@@ -59,6 +59,7 @@ public class LlavaInteractiveModeExecute
         using var clipModel = await MtmdWeights.LoadFromFileAsync(multiModalProj, model, LLama.Native.MtmdContextParams.Default());
         
         var ex = new InteractiveExecutor(context, clipModel);
+        ex.Embeds.Add(clipModel.LoadMedia(Convert.FromBase64String(imageBase64String)));
 
         Console.ForegroundColor = ConsoleColor.Yellow;
         Console.WriteLine("The executor has been enabled. In this example, the prompt is printed, the maximum tokens is set to {0} and the context size is {1}.", 2048, parameters.ContextSize );
