@@ -71,7 +71,7 @@ public static class LetterModels
                 table[id * tags.Count + t] = tagCounts[t] / tagCounts.Sum();
 
         var g = new OnnxGraph();
-        var ids = g.Op("Min", g.Input("input_ids", OnnxGraph.Int64, 0, 512), g.Op("Constant", [], ("value", Int64Tensor(rows - 1))));
+        var ids = g.Op("Min", g.Input("input_ids", OnnxGraph.Int64, 0, 512), g.Ints(rows - 1));
         var mask = g.ToFloat(g.Op("Unsqueeze", g.Input("attention_mask", OnnxGraph.Int64, 0, 512), g.Ints(2)));
         var logits = g.Mul(g.Op("Gather", g.Const(table, rows, tags.Count), ids), mask);
         g.Output(logits, OnnxGraph.Float, 0, 512, tags.Count);
@@ -92,12 +92,5 @@ public static class LetterModels
         model.Train(text, alphabet);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         model.Dump(path);
-    }
-
-    static Onnx.TensorProto Int64Tensor(long value)
-    {
-        var t = new Onnx.TensorProto { DataType = OnnxGraph.Int64 };
-        t.Int64Data.Add(value);
-        return t;
     }
 }

@@ -79,7 +79,6 @@ public static class StandInFont
         return bitmap;
     }
 
-    public static float[] Range(int count) => Enumerable.Range(0, count).Select(i => (float)i).ToArray();
 
     /// <summary>
     /// Нарисовать фото паспорта: белая карточка 632x462 на сером фоне 896x672, поля — строками на местах шаблона

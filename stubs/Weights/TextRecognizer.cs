@@ -87,7 +87,7 @@ public static class TextRecognizer
         var offsets = 32 - CellHeight + 1;
         var window = g.Op("AveragePool", [g.ReduceMax(conv, 1)], ("kernel_shape", new long[] { 1, 49 }), ("pads", new long[] { 0, 24, 0, 24 }));
         var baseline = g.ToFloat(g.Op("ArgMax", [window], ("axis", 2L), ("keepdims", 1L)));
-        var near = g.Less(g.Op("Abs", g.Sub(g.Const(StandInFont.Range(offsets), 1, 1, offsets, 1), baseline)), g.Const(1.5f));
+        var near = g.Less(g.Op("Abs", g.Sub(g.Const(TextDetector.Range(0, offsets), 1, 1, offsets, 1), baseline)), g.Const(1.5f));
         var scores = g.ReduceMax(g.Add(conv, g.Mul(g.Sub(near, g.Const(1f)), g.Const(10f))), 2);
         var best = g.ReduceMax(scores, 1);
         var peak = g.Mul(g.Equal(best, g.MaxPool(best, 1, 13)), g.Greater(best, g.Const(Threshold)));
