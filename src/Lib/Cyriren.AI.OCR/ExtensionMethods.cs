@@ -135,6 +135,9 @@ internal static class ExtensionMethods
 
     public static void SaveToDebugFolder(this Mat image, string imageName, string? subFolder = null)
     {
+        if (subFolder != null)
+            Directory.CreateDirectory(subFolder);
+        Cv2.ImWrite(Path.Combine(subFolder ?? "", $"{imageName}.png"), image);
     }
     
     public static VALUE GetOrAdd<KEY, VALUE>(this Dictionary<KEY, VALUE> dict, KEY key, Func<KEY, VALUE> getValue)
