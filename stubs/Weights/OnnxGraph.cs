@@ -19,7 +19,7 @@ public sealed class OnnxGraph
 
     public void Output(string name, int type, params long[] dims) => _graph.Output.Add(Value(name, type, dims));
 
-    /// <summary>Узел с одним выходом; атрибуты: long, float, long[], float[] или TensorProto</summary>
+    /// <summary>Узел с одним выходом; атрибуты: long, float, string, long[], float[] или TensorProto</summary>
     public string Op(string op, string[] inputs, params (string Name, object Value)[] attributes)
     {
         var node = new NodeProto { OpType = op, Name = $"n{_count}" };
@@ -34,6 +34,7 @@ public sealed class OnnxGraph
                 case long i: a.Type = AttributeProto.Types.AttributeType.Int; a.I = i; break;
                 case int i: a.Type = AttributeProto.Types.AttributeType.Int; a.I = i; break;
                 case float f: a.Type = AttributeProto.Types.AttributeType.Float; a.F = f; break;
+                case string str: a.Type = AttributeProto.Types.AttributeType.String; a.S = ByteString.CopyFromUtf8(str); break;
                 case long[] ints: a.Type = AttributeProto.Types.AttributeType.Ints; a.Ints.AddRange(ints); break;
                 case float[] floats: a.Type = AttributeProto.Types.AttributeType.Floats; a.Floats.AddRange(floats); break;
                 case TensorProto t: a.Type = AttributeProto.Types.AttributeType.Tensor; a.T = t; break;
@@ -92,6 +93,14 @@ public sealed class OnnxGraph
         Op("MaxPool", [a], ("kernel_shape", new[] { kh, kw }), ("pads", new[] { kh / 2, kw / 2, (kh - 1) / 2, (kw - 1) / 2 }));
 
     public string MinPool(string a, long kh, long kw) => Neg(MaxPool(Neg(a), kh, kw));
+
+    /// <summary>Выборка изображения [N,C,H,W] в точках (x, y) — пиксели, тензоры [N,H',W']; вне изображения — ноль</summary>
+    public string Sample(string image, string x, string y, long width, long height, string mode)
+    {
+        string Unit(string a, long size) => Op("Unsqueeze", Sub(Mul(a, Const(2f / (size - 1))), Const(1f)), Ints(3));
+        var grid = Op("Concat", [Unit(Add(x, Mul(y, Const(0f))), width), Unit(Add(y, Mul(x, Const(0f))), height)], ("axis", 3L));
+        return Op("GridSample", [image, grid], ("mode", mode), ("padding_mode", "zeros"), ("align_corners", 1L));
+    }
 
     /// <summary>Сдвиг по оси на одну позицию вперёд, в начало — ноль (x[i-1])</summary>
     public string Previous(string a, long axis, long length, long[] zeroShape) =>

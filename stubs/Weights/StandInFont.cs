@@ -8,6 +8,9 @@ namespace Weights;
 public static class StandInFont
 {
     public const int Advance = 12, CellHeight = 24, Ascent = 19, LinePitch = 36, Margin = 40;
+
+    /// <summary>Сторона страницы: повёрнутая выпрямителем на 4° страница ещё не шире 1024 px и не уменьшается для детектора</summary>
+    public const int PageSize = 940;
     const string FontPath = "/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf";
 
     static readonly SKFont Font = new(SKTypeface.FromFile(FontPath), 20)
@@ -42,13 +45,13 @@ public static class StandInFont
     }
 
     /// <summary>
-    /// Нарисовать страницу шириной 1000 px: строка — текст с шагом LinePitch; подряд идущие строки вида
+    /// Нарисовать страницу шириной PageSize: строка — текст с шагом LinePitch; подряд идущие строки вида
     /// "|ячейка|ячейка|" — таблица с линиями 2 px и строками высотой 48 px
     /// </summary>
     public static SKBitmap DrawPage(IReadOnlyList<string> lines)
     {
-        var height = Math.Max(1000, Margin * 2 + lines.Sum(l => l.StartsWith('|') ? 48 : LinePitch));
-        var bitmap = new SKBitmap(1000, height);
+        var height = Math.Max(PageSize, Margin * 2 + lines.Sum(l => l.StartsWith('|') ? 48 : LinePitch));
+        var bitmap = new SKBitmap(PageSize, height);
         using var canvas = new SKCanvas(bitmap);
         canvas.Clear(SKColors.White);
         var y = Margin;
