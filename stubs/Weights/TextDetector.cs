@@ -46,18 +46,29 @@ public static class TextDetector
         g.Save(path);
     }
 
-    /// <summary>Наклон строк [1]: сдвиг столбцов (по уменьшенному вчетверо изображению) с наибольшей суммой квадратов профиля строк</summary>
+    /// <summary>Наклон строк [1]: по уменьшенному вчетверо изображению</summary>
     static string Slope(OnnxGraph g, string image, int size)
     {
-        var (count, small) = ((int)(2 * MaxSlope / SlopeStep) + 1, size / 4);
-        var slopes = g.Const(Range(0, count).Select(i => i * SlopeStep - MaxSlope).ToArray(), count);
+        var slopes = Range(0, (int)(2 * MaxSlope / SlopeStep) + 1).Select(i => i * SlopeStep - MaxSlope).ToArray();
         var reduced = g.Op("AveragePool", [image], ("kernel_shape", new long[] { 4, 4 }), ("strides", new long[] { 4, 4 }));
-        var x = g.Const(Range(0, small), 1, 1, small);
-        var y = g.Add(g.Const(Range(0, small), 1, small, 1), g.Mul(g.Reshape(slopes, count, 1, 1), g.Sub(x, g.Const(small / 2f))));
-        var sheared = g.Sample(g.Op("Expand", reduced, g.Ints(count, 1, small, small)), x, y, small, small, "bilinear");
+        return SharpestSlope(g, reduced, slopes, g.Const(size / 8f), size / 4, size / 4, "bilinear", _ => 1);
+    }
+
+    /// <summary>
+    /// Наклон строк изображений [N,1,H,W] [N]: тот из slopes, при котором сумма квадратов профиля рядов после сдвига
+    /// столбцов на t·(x - center), умноженная на weight(t), больше всего (при равенстве — первый)
+    /// </summary>
+    public static string SharpestSlope(OnnxGraph g, string image, float[] slopes, string center, int height, int width, string mode, Func<float, float> weight)
+    {
+        var x = g.Const(Range(0, width), 1, 1, 1, width);
+        var rows = g.Add(g.Const(Range(0, height), 1, 1, height, 1), g.Mul(g.Const(slopes, 1, slopes.Length, 1, 1), g.Sub(x, center)));
+        string Each(string a) => g.Reshape(a, -1, height, width);
+        var sheared = g.Sample(g.Reshape(g.Op("Expand", image, g.Ints(1, slopes.Length, 1, 1)), -1, 1, height, width),
+            Each(g.Add(x, g.Mul(rows, g.Const(0f)))), Each(rows), width, height, mode);
         var profile = g.ReduceSum(sheared, 3);
-        var sharpness = g.Reshape(g.ReduceSum(g.Mul(profile, profile), 1, 2, 3), count);
-        return g.Op("Gather", slopes, g.Op("ArgMax", [sharpness], ("axis", 0L), ("keepdims", 1L)));
+        var sharpness = g.Mul(g.Reshape(g.ReduceSum(g.Mul(profile, profile), 1, 2, 3), -1, slopes.Length),
+            g.Const(slopes.Select(weight).ToArray(), 1, slopes.Length));
+        return g.Reshape(g.Op("Gather", g.Const(slopes, slopes.Length), g.Op("ArgMax", [sharpness], ("axis", 1L), ("keepdims", 1L))), -1);
     }
 
     /// <summary>Изображение [1,1,size,size] со столбцами, сдвинутыми на -t·(x - size/2) (строки горизонтальны), и полями Pad сверху и снизу</summary>
@@ -104,7 +115,7 @@ public static class TextDetector
         var bottom = g.Add(g.Max(Unshear(wordBottom, x1), Unshear(wordBottom, x2)), g.Const(1f));
         var lineTop = g.Reshape(First(band, yIndex, 1), bands, 1, 1);
         var lineBottom = g.Reshape(g.ReduceMax(g.Mul(band, yIndex), 1), bands, 1, 1);
-        var lineLeft = g.ReduceMin(g.Add(x1, g.Mul(g.Sub(g.Const(1f), score), g.Const(Big))), 1);
+        var lineLeft = First(score, x1, 1);
         var lineRight = g.ReduceMax(g.Mul(x2, score), 1);
         var middle = Unshear(Half(g, lineTop, lineBottom), Half(g, lineLeft, lineRight));
 

@@ -147,14 +147,7 @@ public static class TextRecognizer
         var cy = g.Div(g.Add(g.ReduceSum(g.Mul(line, y), 1, 2, 3), g.Const(16e-3f)), count);
 
         var slopes = Enumerable.Range(0, 17).Select(i => (i % 2 == 0 ? i : -i - 1) / 2 * 0.01f).ToArray();
-        var rows = g.Add(y, g.Mul(g.Const(slopes, 1, slopes.Length, 1, 1), g.Sub(x, cx)));
-        string Each(string a) => g.Reshape(a, -1, 32, width);
-        var sheared = g.Sample(g.Reshape(g.Op("Expand", line, g.Ints(1, slopes.Length, 1, 1)), -1, 1, 32, width),
-            Each(g.Add(x, g.Mul(rows, g.Const(0f)))), Each(rows), width, 32, "nearest");
-        var profile = g.ReduceSum(sheared, 3);
-        var sharpness = g.Mul(g.Reshape(g.ReduceSum(g.Mul(profile, profile), 1, 2, 3), -1, slopes.Length),
-            g.Const(slopes.Select(t => 1 - 2 * Math.Abs(t)).ToArray(), 1, slopes.Length));
-        var slope = g.Reshape(g.Op("Gather", g.Const(slopes, slopes.Length), g.Op("ArgMax", [sharpness], ("axis", 1L), ("keepdims", 1L))), -1, 1, 1);
+        var slope = g.Reshape(TextDetector.SharpestSlope(g, line, slopes, cx, 32, width, "nearest", t => 1 - 2 * Math.Abs(t)), -1, 1, 1);
 
         string Flat(string a) => g.Reshape(a, -1, 1, 1);
         var u = g.Const(TextDetector.Range(0, width), 1, 1, width);
