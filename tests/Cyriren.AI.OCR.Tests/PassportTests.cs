@@ -1,3 +1,4 @@
+using System.Globalization;
 using Cyriren.AI.OCR.FixDocuments;
 using OpenCvSharp;
 
@@ -52,6 +53,27 @@ public class PassportTests
 
         Assert.Equal("4509999999", passport.Properties["doc_number_sp"]);
         Assert.Equal(("4509", "123456"), (passport.Series, passport.Number));
+    }
+
+    [Fact]
+    public void PrintedDatesAreDayMonthYearUnderAnyCulture()
+    {
+        var fields = Ivanov("4509123456");
+        fields["dob"] = "04.03.1981";
+        fields["mrz2"] = "4501234568RUS8005150M<<<<<<<9050620772001<70"; // контрольная цифра даты рождения не сходится
+        var path = StandIns.DrawPassport("dates.png", fields);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        try
+        {
+            var passport = Assert.IsType<PassportRu>(Assert.Single(Engine.BuildFixDocumentsRecognizer().Recognize(path)));
+
+            Assert.Equal(new DateOnly(1981, 3, 4), passport.BirthDate);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using OpenCvSharp;
 using Cyriren.AI.OCR.Detector;
 using Cyriren.AI.OCR.FixDocuments.Categorizer;
@@ -110,12 +111,12 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
     {
         var fixDocs = new List<FixDocument>();
             
-        image = image.PrepareToOcr();
+        using var preparedImage = image.PrepareToOcr();
 
-        var localizedImages = _imageLocalizer.Localize(image, _config.Debug);
+        var localizedImages = _imageLocalizer.Localize(preparedImage, _config.Debug);
         for (int i = 0; i < localizedImages.Length; i++)
         {
-            var localizedImage = localizedImages[i];
+            using var localizedImage = localizedImages[i];
             var boxes = _segmentsDetector.DetectBoxes(localizedImage, _config.Debug);
             var categorizedDoc = _fixDocumentCategorizer.CategorizeDocument(boxes, localizedImage, _config.Debug);
 
@@ -186,7 +187,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
 
                         if (_config.Debug)
                         {
-                            var m = imageToRecognize.Clone();
+                            using var m = imageToRecognize.Clone();
                             
                             for (int j = 0; j < boxess.Length; j++)
                             {
@@ -206,6 +207,11 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                             Console.WriteLine($"{fieldName}: {string.Join(" ", segments.Select(x => x.Text))}");
                         }
                     }
+                }
+
+                if (rotatedImg.IsValueCreated)
+                {
+                    rotatedImg.Value.Dispose();
                 }
 
                 props = MrzServices.DecodeUniversalMrz(props, categorizedDoc.Pattern.Name);
@@ -238,18 +244,19 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
             return [box];
         }
         
-        var cut = new Mat(image, new Rect(box[0], box[1], box[2], box[3])).Clone();
+        using var crop = new Mat(image, new Rect(box[0], box[1], box[2], box[3]));
+        using var cut = crop.Clone();
 
         // в серый
-        var gray = new Mat();
+        using var gray = new Mat();
         Cv2.CvtColor(cut, gray, ColorConversionCodes.RGB2GRAY);
 
         // Применяем Gaussian Blur
-        var blurred = new Mat();
+        using var blurred = new Mat();
         Cv2.GaussianBlur(gray, blurred, new Size(5, 5), 0, 0, BorderTypes.Reflect101);
 
         // Применяем Otsu Thresholding
-        var thresh = new Mat();
+        using var thresh = new Mat();
         Cv2.Threshold(blurred, thresh, 0, 255, ThresholdTypes.Binary | ThresholdTypes.Otsu);
 
         // Ищем колонки, которые полностью состоят из белых пикселей
@@ -257,7 +264,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
 
         for (var col = 0; col < thresh.Cols; col++)
         {
-            var column = thresh.Col(col);
+            using var column = thresh.Col(col);
             var sum = Cv2.Sum(column);
             if (sum[0] / cut.Rows > 255 * 0.9)
             {
@@ -379,8 +386,10 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
             number = docNumber;
         }
         
-        DateOnly.TryParse(properties.GetValueOrDefault("dob")?.Replace(" ", "."), out var dob);
-        DateOnly.TryParse(properties.GetValueOrDefault("issue_date")?.Replace(" ", "."), out var issueDate);
+        // даты на странице записаны как день.месяц.год при любой культуре сервиса
+        var ru = CultureInfo.GetCultureInfo("ru-RU");
+        DateOnly.TryParse(properties.GetValueOrDefault("dob")?.Replace(" ", "."), ru, out var dob);
+        DateOnly.TryParse(properties.GetValueOrDefault("issue_date")?.Replace(" ", "."), ru, out var issueDate);
         var sex = (properties.GetValueOrDefault("sex") ?? string.Empty).ToUpper();
         var gender = sex.StartsWith("М") ? Gender.Male :
             sex.StartsWith("Ж") ? Gender.Female : (Gender?)null;

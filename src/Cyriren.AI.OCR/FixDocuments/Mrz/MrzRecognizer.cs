@@ -28,8 +28,9 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
 
         public string Recognize(int[] box, MrzType mrzType, Mat image, bool debug = false)
         {
-            var imageFragment = new Mat(image, new Rect(box[0], box[1], box[2], box[3])).Clone();
-            var preprocessed = PrepareImageForRecognition(imageFragment, _config.Parameters.InputShape);
+            using var region = new Mat(image, new Rect(box[0], box[1], box[2], box[3]));
+            using var imageFragment = region.Clone();
+            using var preprocessed = PrepareImageForRecognition(imageFragment, _config.Parameters.InputShape);
 
             var imageData = ImagesToTensorGrayscale([preprocessed]);
             var fieldData = new DenseTensor<float>([1, 100, 2]);
@@ -42,6 +43,7 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
 
             for (var i = 0; i < 100; i++)
             {
+                fieldIdx[1] = i;
                 fieldData[fieldIdx] = 1.0f;
             }
 
@@ -110,6 +112,7 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
             {
                 left = new Mat();
                 Cv2.CopyMakeBorder(resized, left, 0, 0, 0, size[1] - resized.Width, BorderTypes.Constant, Scalar.FromRgb(0, 0, 0));
+                resized.Dispose();
             }
 
             var top = left;
@@ -117,6 +120,7 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
             {
                 top = new Mat();
                 Cv2.CopyMakeBorder(left, top, 0, size[0] - left.Height, 0, 0, BorderTypes.Constant, Scalar.FromRgb(255, 255, 255));
+                left.Dispose();
             }
 
             return top;
