@@ -24,6 +24,15 @@ public class CorrespondenceRulesTests
     }
 
     [Fact]
+    public void SenderOrganizationGetsTheNearestDateNotTheNextOrganization()
+    {
+        var words = new List<string> { "ООО", "Ромашка", "Исх.", "№", "125", "от", "15.03.2024", "Директору", "ООО", "Лютик" };
+        var tags = new List<string> { "B-ORG", "I-ORG", "O", "B-MN", "I-MN", "O", "B-DS", "B-JT", "B-ORG", "I-ORG" };
+
+        Assert.Equal("ООО Ромашка [15.03.2024]", new NerProcessor().PostprocessResults(words, tags).SenderOrganization);
+    }
+
+    [Fact]
     public void NaiveBayesPredictsTheClassWhoseWordsTheTextHas()
     {
         var bow = new BagOfWords(3, ["письмо", "уважаемый", "цена"], ["и"]);
@@ -32,5 +41,14 @@ public class CorrespondenceRulesTests
         nb.Fit(x, ["1", "1", "0", "0"]);
 
         Assert.Equal(["1", "0"], nb.Predict(bow.EncodeCorpus(["УВАЖАЕМЫЙ адресат", "новая цена"])));
+    }
+
+    [Fact]
+    public void NaiveBayesCountsHowOftenEachWordOccurs()
+    {
+        var nb = new MultinomialNaiveBayes();
+        nb.Fit([[3, 1], [3, 1], [1, 3]], ["1", "1", "0"]);
+
+        Assert.Equal(["0"], nb.Predict([[1, 5]]));
     }
 }

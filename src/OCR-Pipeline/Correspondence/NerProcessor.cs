@@ -17,7 +17,7 @@ namespace Cyriren.AI.OCR.Correspondence {
                 ? nerWithIdx["ORG"][0]
                 : [0];
 
-            var closestDate = FindNearestEntitiy("ORG", parentIdx, nerDict, nerWithIdx, distThresh: 10, direction: "forward");
+            var closestDate = FindNearestEntitiy("DS", parentIdx, nerDict, nerWithIdx, distThresh: 10, direction: "forward");
             if (closestDate != "Не найдено")
                 correspondence.SenderOrganization += $" [{closestDate}]";
 

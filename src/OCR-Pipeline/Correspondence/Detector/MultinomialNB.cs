@@ -64,7 +64,7 @@ namespace Cyriren.AI.OCR.Correspondence.Detector {
                         // Источник:
                         // https://medium.com/dev-genius/naive-bayes-text-classification-from-scratch-using-python-a21e3d196722
                         if (doc[i] > 0)
-                            likelihood += Math.Log(this.ConditionalProbabilities[this.UniqueClasses.IndexOf(cls)][i]) + Math.Log(doc[i]);
+                            likelihood += doc[i] * Math.Log(this.ConditionalProbabilities[this.UniqueClasses.IndexOf(cls)][i]);
                     }
 
                     // Источник:
