@@ -1,3 +1,6 @@
+using Cyriren.AI.OCR.Services;
+using OpenCvSharp;
+
 namespace Cyriren.AI.OCR.Tests;
 
 public class DocumentOcrTests
@@ -31,6 +34,16 @@ public class DocumentOcrTests
             table.Cells.Select(c => (c.FirstRow, c.FirstColumn)));
         Assert.All(table.Cells, c => Assert.Equal((c.FirstRow, c.FirstColumn), (c.LastRow, c.LastColumn)));
         Assert.Contains("│Бумага     │10    │250 │", table.ToAsciiText());
+    }
+
+    [Fact]
+    public void TableIsFoundOnAGrayscaleImage()
+    {
+        using var gray = Cv2.ImRead(StandIns.Draw("gray.png", PageText), ImreadModes.Grayscale);
+
+        var result = new TablesRecognizer(new()).RecognizeTables(gray, _ => []);
+
+        Assert.Equal(9, Assert.Single(result.Tables).Cells.Count);
     }
 
     [Fact]

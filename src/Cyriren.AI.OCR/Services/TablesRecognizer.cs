@@ -985,8 +985,7 @@ class TablesRecognizer : ITablesRecognizer
         var transformedImage = new Mat();
         Cv2.WarpPerspective(image, transformedImage, M, new Size(width, height));
 
-        var transformedGrayscale = new Mat();
-        Cv2.CvtColor(transformedImage, transformedGrayscale, ColorConversionCodes.BGR2GRAY);
+        var transformedGrayscale = SafeConvertToGrayscale(transformedImage);
 
         int blockSize = Math.Min(image.Height, image.Width) / 10;
         blockSize += (blockSize + 1) % 2;

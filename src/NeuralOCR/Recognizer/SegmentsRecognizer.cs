@@ -121,6 +121,7 @@ namespace Cyriren.AI.OCR.Recognizer
                         }
                     }
 
+                    recognitionBatch.ForEach(m => m.Dispose());
                     recognitionBatch.Clear();
 
                     if (i == boxes.Length)
@@ -131,7 +132,8 @@ namespace Cyriren.AI.OCR.Recognizer
 
 
 
-                var regionImage1 = new Mat(image, new Rect(boxes[i][0], boxes[i][1], boxes[i][2], boxes[i][3])).Clone();
+                using var region = new Mat(image, new Rect(boxes[i][0], boxes[i][1], boxes[i][2], boxes[i][3]));
+                using var regionImage1 = region.Clone();
                 regionImages.Add(regionImage1);
 
                 var regionImage = PrepareImageForRecognition(regionImage1, _config.ClassificationModel.InputShape);
@@ -162,6 +164,7 @@ namespace Cyriren.AI.OCR.Recognizer
                 newImage1 = new Mat();
                 Cv2.CopyMakeBorder(newImage, newImage1, 0, 0, 0, size[1] - newImage.Width,
                     BorderTypes.Constant, new Scalar(0, 0, 0));
+                newImage.Dispose();
             }
 
             var newImage2 = newImage1;
@@ -170,6 +173,7 @@ namespace Cyriren.AI.OCR.Recognizer
                 newImage2 = new Mat();
                 Cv2.CopyMakeBorder(newImage1, newImage2, 0, size[0] - newImage1.Height, 0, 0,
                     BorderTypes.Constant, new Scalar(255, 255, 255));
+                newImage1.Dispose();
             }
 
             return newImage2;

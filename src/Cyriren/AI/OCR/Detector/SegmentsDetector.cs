@@ -182,7 +182,7 @@ internal class SegmentsDetector : ISegmentsDetector, IDisposable
 
         if (debug)
         {
-            var mat = image.Clone();
+            using var mat = image.Clone();
 
             for (int index = 0; index < @as.Length; ++index)
             {
@@ -222,9 +222,14 @@ internal class SegmentsDetector : ISegmentsDetector, IDisposable
             Cv2.Resize(image, imageToDetect, new Size(0, 0), flag, flag, InterpolationFlags.Cubic);
         }
 
-        var mat = new Mat();
+        using var mat = new Mat();
 
         Cv2.CopyMakeBorder(imageToDetect, mat, 0, size[0] - imageToDetect.Height, 0, size[1] - imageToDetect.Width, BorderTypes.Constant, new Scalar(114.0, 114.0, 114.0));
+
+        if (flag < 1f)
+        {
+            imageToDetect.Dispose();
+        }
 
         if (debug)
         {
