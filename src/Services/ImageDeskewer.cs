@@ -10,81 +10,80 @@ internal class ImageDeskewer : IImageDeskewer
         var cloneImg = image.Clone();
 
         // Определение размера ядра на основе стороны изображения
-        int num1 = Math.Min(cloneImg.Rows, cloneImg.Cols);
-        int num2 = Math.Max(num1 / 200, 1);
-        if (num2 % 2 == 0) num2 ++; // Гарантируем нечётность
+        int minSide = Math.Min(cloneImg.Rows, cloneImg.Cols);
+        int kernelSize = Math.Max(minSide / 200, 1);
+        if (kernelSize % 2 == 0) kernelSize ++; // Гарантируем нечётность
 
-        var mat1 = CreateCircularKernel(num2);
-        var mat2 = SafeConvertToGrayscale(cloneImg); // Преобразование в оттенки серого
+        var kernel = CreateCircularKernel(kernelSize);
+        var binary = SafeConvertToGrayscale(cloneImg); // Преобразование в оттенки серого
 
         // Применяем фильтр размытия (blur) для сглаживания шумов
         // Определяем размер окна размытия. Используем 0,5% от меньшей стороны изображения.
         // Минимальный размер: 1x1, для нечетных чисел для корректной работы blur
-        int blurKernelSize = Math.Max((int)(num1 * 0.005) | 1, 1); // 0.005 = 5/1000
-        Cv2.Blur(mat2, mat2, new Size(blurKernelSize, blurKernelSize));
-        Cv2.Threshold(mat2, mat2, 0.0, 255.0, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
-        Cv2.Erode(mat2, mat2, (InputArray)mat1, new Point?(), 1, BorderTypes.Constant, new Scalar?());
-        Cv2.Dilate(mat2, mat2, (InputArray)mat1, new Point?(), 2, BorderTypes.Constant, new Scalar?());
-        HierarchyIndex[] hierarchIndexes;
-        Cv2.FindContours((InputArray) mat2, out Point[][] contours, out hierarchIndexes, RetrievalModes.External, ContourApproximationModes.ApproxSimple, new Point?());
-        var d = image.Rows * image.Cols;
-        var list1 = ((IEnumerable<Point[]>) contours).Where<Point[]>((Func<Point[], bool>) (c => (double) Cv2.ContourArea((IEnumerable<Point>) c, false) < (double) d * 0.5)).ToList<Point[]>().Select<Point[], Point[]>((Func<Point[], Point[]>) (x => Cv2.ConvexHull((IEnumerable<Point>) x, false))).ToList<Point[]>();
-        if (list1.Count == 0)
+        int blurKernelSize = Math.Max((int)(minSide * 0.005) | 1, 1); // 0.005 = 5/1000
+        Cv2.Blur(binary, binary, new Size(blurKernelSize, blurKernelSize));
+        Cv2.Threshold(binary, binary, 0.0, 255.0, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
+        Cv2.Erode(binary, binary, kernel);
+        Cv2.Dilate(binary, binary, kernel, iterations: 2);
+        Cv2.FindContours(binary, out Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+        var imageArea = image.Rows * image.Cols;
+        var hulls = contours.Where(c => Cv2.ContourArea(c) < imageArea * 0.5).Select(x => Cv2.ConvexHull(x)).ToList();
+        if (hulls.Count == 0)
             return new DeskewResult()
             {
                 Image = image.Clone(),
                 Angle = 0.0f
             };
-        var list2 = ((IEnumerable<double>) list1.Select<Point[], double>((Func<Point[], double>) (points => Cv2.ContourArea((IEnumerable<Point>) points, false))).OrderBy<double, double>((Func<double, double>) (a => a))).ToList<double>();
-        var mean = list2.Average();
-        var num4 = CalculateStd(list2, mean);
-        var list3 = list1.Where<Point[]>((Func<Point[], bool>) (c =>
+        var areas = hulls.Select(points => Cv2.ContourArea(points)).OrderBy(a => a).ToList();
+        var mean = areas.Average();
+        var std = CalculateStd(areas, mean);
+        var typicalHulls = hulls.Where(c =>
         {
-            double num5 = Cv2.ContourArea((IEnumerable<Point>) c, false);
-            return num5 >= mean && num5 <= mean + num4;
-        })).ToList<Point[]>();
-        if (list3.Count == 0)
+            double area = Cv2.ContourArea(c);
+            return area >= mean && area <= mean + std;
+        }).ToList();
+        if (typicalHulls.Count == 0)
         {
-            var median = GetMedian(list2);
-            list3 = list1.Where<Point[]>((Func<Point[], bool>) (c =>
+            var median = GetMedian(areas);
+            typicalHulls = hulls.Where(c =>
             {
-                double num6 = Cv2.ContourArea((IEnumerable<Point>) c, false);
-                return num6 >= median && num6 <= median + num4;
-            })).ToList<Point[]>();
+                double area = Cv2.ContourArea(c);
+                return area >= median && area <= median + std;
+            }).ToList();
         }
-        var list4 = ((IEnumerable<float>) list3.Select<Point[], float>((Func<Point[], float>) (c => {
-            RotatedRect rotatedRect = Cv2.MinAreaRect((IEnumerable<Point>) c);
+        var angles = typicalHulls.Select(c => {
+            RotatedRect rotatedRect = Cv2.MinAreaRect(c);
             return ((rotatedRect.Size.Width < rotatedRect.Size.Height ? rotatedRect.Angle - 90f : rotatedRect.Angle) + 270f) % 180f - 90f; // угол от -90 до 90 при любом соглашении MinAreaRect
-        })).OrderBy<float, float>((Func<float, float>) (a => a))).ToList<float>();
-        if (list4.Count == 0)
+        }).OrderBy(a => a).ToList();
+        if (angles.Count == 0)
             return new DeskewResult()
             {
                 Image = image.Clone(),
                 Angle = 0.0f
             };
-        var angle = list4[list4.Count / 2];
-        var mat3 = ImageDeskewer.CropBlankSpace(ImageDeskewer.RotateImage(image, angle));
+        var angle = angles[angles.Count / 2];
+        var deskewed = CropBlankSpace(RotateImage(image, angle));
         return new DeskewResult()
         {
-            Image = mat3,
+            Image = deskewed,
             Angle = angle
         };
     }
 
     private static Mat CreateCircularKernel(int n)
     {
-        Mat zeros = Mat.Zeros(new Size(n, n), MatType.CV_8UC1);
-        double num1 = (double)(n - 1) / 2.0;
+        Mat kernel = Mat.Zeros(new Size(n, n), MatType.CV_8UC1);
+        double radius = (n - 1) / 2.0;
         for (int row = 0; row < n; ++row)
         {
             for (int col = 0; col < n; ++col)
             {
-                double num2 = Math.Sqrt(Math.Pow((double)col - num1, 2.0) + Math.Pow((double)row - num1, 2.0));
-                if (num2 <= num1)
-                    zeros.Set<byte>(row, col, (byte)1);
+                double distance = Math.Sqrt(Math.Pow(col - radius, 2.0) + Math.Pow(row - radius, 2.0));
+                if (distance <= radius)
+                    kernel.Set<byte>(row, col, 1);
             }
         }
-        return zeros;
+        return kernel;
     }
 
     private static Mat SafeConvertToGrayscale(Mat image)
@@ -96,7 +95,7 @@ internal class ImageDeskewer : IImageDeskewer
     }
 
     private static double CalculateStd(List<double> values, double mean) =>
-        Math.Sqrt(values.Average<double>((Func<double, double>) (v => Math.Pow(v - mean, 2.0))));
+        Math.Sqrt(values.Average(v => Math.Pow(v - mean, 2.0)));
 
     private static double GetMedian(List<double> sortedValues)
     {
@@ -114,11 +113,11 @@ internal class ImageDeskewer : IImageDeskewer
 
         // Расчет размеров нового изображения для предотвращения обрезания
         double radAngle = angle * Math.PI / 180;
-        double cos = Math.Abs(Math.Sin(radAngle));
-        double sin = Math.Abs(Math.Cos(radAngle));
+        double sin = Math.Abs(Math.Sin(radAngle));
+        double cos = Math.Abs(Math.Cos(radAngle));
         Size newSize = new Size(
-            (int)(image.Width * sin + image.Height * cos),
-            (int)(image.Width * cos + image.Height * sin));
+            (int)(image.Width * cos + image.Height * sin),
+            (int)(image.Width * sin + image.Height * cos));
 
         // Корректировка матрицы поворота под смещение (добавляем перенос)
         rotationMatrix.Set<double>(0, 2, rotationMatrix.At<double>(0, 2) + (newSize.Width / 2 - center.X));
