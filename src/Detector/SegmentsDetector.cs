@@ -40,128 +40,122 @@ internal class SegmentsDetector : ISegmentsDetector, IDisposable
         using var output = _session.Value.Run(options, inputs, _session.Value.OutputNames);
 
         var output0 = output[0];
-        float[] floatArrayData = output0.GetTensorDataAsSpan<float>().ToArray();
+        float[] modelOutput = output0.GetTensorDataAsSpan<float>().ToArray();
 
-	int[][] @as;
-        var modelOutput = floatArrayData;
         var shape = output0.GetTensorTypeAndShape().Shape;
-        _ = shape[0];
-        int n1 = (int)shape[2];
-        int n2 = (int)shape[1];
-        bool flag = n1 < n2;
+        int boxesCount = (int)shape[2];
+        int valuesCount = (int)shape[1];
+        bool boxesFirst = boxesCount < valuesCount;
 
-        if (flag)
+        if (boxesFirst)
         {
-            n1 = (int)shape[1];
-            n2 = (int)shape[2];
+            boxesCount = (int)shape[1];
+            valuesCount = (int)shape[2];
         }
 
-        var output1D = new float[n1, n2];
+        var predictions = new float[boxesCount, valuesCount];
 
-        for (var index1 = 0; index1 < n1; ++index1)
+        for (var i = 0; i < boxesCount; ++i)
         {
-            for (var index2 = 0; index2 < n2; ++index2)
+            for (var j = 0; j < valuesCount; ++j)
             {
-                if (flag)
+                if (boxesFirst)
                 {
-                    output1D[index1, index2] = modelOutput[index1 * n2 + index2];
+                    predictions[i, j] = modelOutput[i * valuesCount + j];
                 }
                 else
                 {
-                    output1D[index1, index2] = modelOutput[index2 * n1 + index1];
+                    predictions[i, j] = modelOutput[j * boxesCount + i];
                 }
             }
         }
 
-        var q = output1D;
-        var num2 = normalizer;
-        var hashSet = new HashSet<int>();
-        var elementList = new List<Element>(n1);
+        var removed = new HashSet<int>();
+        var candidates = new List<Candidate>(boxesCount);
 
-        for (int index = 0; index < n1; ++index)
+        for (int index = 0; index < boxesCount; ++index)
         {
-            if (q[index, 4] < 0.25)
+            if (predictions[index, 4] < 0.25)
             {
-                hashSet.Add(index);
+                removed.Add(index);
             }
             else
             {
-                q[index, 0] = Math.Max(0.0f, q[index, 0] - q[index, 2] / 2f);
-                q[index, 1] = Math.Max(0.0f, q[index, 1] - q[index, 3] / 2f);
-                q[index, 0] = q[index, 0] / num2;
-                q[index, 1] = q[index, 1] / num2;
-                q[index, 2] = q[index, 2] / num2;
-                q[index, 3] = q[index, 3] / num2;
-                q[index, 2] = Math.Min(image.Width, q[index, 0] + q[index, 2]);
-                q[index, 3] = Math.Min(image.Height, q[index, 1] + q[index, 3]);
+                predictions[index, 0] = Math.Max(0.0f, predictions[index, 0] - predictions[index, 2] / 2f);
+                predictions[index, 1] = Math.Max(0.0f, predictions[index, 1] - predictions[index, 3] / 2f);
+                predictions[index, 0] = predictions[index, 0] / normalizer;
+                predictions[index, 1] = predictions[index, 1] / normalizer;
+                predictions[index, 2] = predictions[index, 2] / normalizer;
+                predictions[index, 3] = predictions[index, 3] / normalizer;
+                predictions[index, 2] = Math.Min(image.Width, predictions[index, 0] + predictions[index, 2]);
+                predictions[index, 3] = Math.Min(image.Height, predictions[index, 1] + predictions[index, 3]);
 
-                elementList.Add(new Element()
+                candidates.Add(new Candidate()
                 {
                     Index = index,
-                    Conf = q[index, 4]
+                    Conf = predictions[index, 4]
                 });
             }
         }
 
-        elementList.Sort((x, y) => y.Conf.CompareTo(x.Conf));
-        float num3 = 0.25f;
+        candidates.Sort((x, y) => y.Conf.CompareTo(x.Conf));
+        float iouThreshold = 0.25f;
 
-        for (int index1 = 0; index1 < elementList.Count - 1; ++index1)
+        for (int i = 0; i < candidates.Count - 1; ++i)
         {
-            int index2 = elementList[index1].Index;
-            float num4 = q[index2, 0];
-            float num5 = q[index2, 2];
-            float num6 = q[index2, 1];
-            float num7 = q[index2, 3];
-            float num8 = (num5 - num4) * (num7 - num6);
+            int boxIndex = candidates[i].Index;
+            float left = predictions[boxIndex, 0];
+            float right = predictions[boxIndex, 2];
+            float top = predictions[boxIndex, 1];
+            float bottom = predictions[boxIndex, 3];
+            float area = (right - left) * (bottom - top);
 
-            for (int index3 = index1 + 1; index3 < elementList.Count; ++index3)
+            for (int j = i + 1; j < candidates.Count; ++j)
             {
-                int index4 = elementList[index3].Index;
-                float num9 = q[index4, 0];
-                float num10 = q[index4, 2];
-                float num11 = q[index4, 1];
-                float num12 = q[index4, 3];
-                float num13 = Math.Max(num4, num9);
-                float num14 = Math.Max(num6, num11);
-                float num15 = Math.Min(num5, num10);
-                float num16 = Math.Min(num7, num12);
+                int otherIndex = candidates[j].Index;
+                float otherLeft = predictions[otherIndex, 0];
+                float otherRight = predictions[otherIndex, 2];
+                float otherTop = predictions[otherIndex, 1];
+                float otherBottom = predictions[otherIndex, 3];
+                float intersectionLeft = Math.Max(left, otherLeft);
+                float intersectionTop = Math.Max(top, otherTop);
+                float intersectionRight = Math.Min(right, otherRight);
+                float intersectionBottom = Math.Min(bottom, otherBottom);
 
-                if (num15 > num13 && num16 > num14)
+                if (intersectionRight > intersectionLeft && intersectionBottom > intersectionTop)
                 {
-                    float num17 = (num10 - num9) * (num12 - num11);
-                    float num18 = (num15 - num13) * (num16 - num14);
+                    float otherArea = (otherRight - otherLeft) * (otherBottom - otherTop);
+                    float intersection = (intersectionRight - intersectionLeft) * (intersectionBottom - intersectionTop);
 
-                    if (num18 / (num8 + num17 - num18) > num3)
+                    if (intersection / (area + otherArea - intersection) > iouThreshold)
                     {
-                        elementList.RemoveAt(index3);
-                        hashSet.Add(index4);
-                        --index3;
+                        candidates.RemoveAt(j);
+                        removed.Add(otherIndex);
+                        --j;
                     }
                 }
             }
         }
 
-        var intArrayArray = new int[n1 - hashSet.Count][];
+        var boxes = new int[boxesCount - removed.Count][];
         int resultIndex = 0;
 
-        for (int index1 = 0; index1 < n1; ++index1)
+        for (int i = 0; i < boxesCount; ++i)
         {
-            if (!hashSet.Contains(index1))
+            if (!removed.Contains(i))
             {
-                intArrayArray[resultIndex] = new int[8];
-                intArrayArray[resultIndex][0] = (int)q[index1, 0];
-                intArrayArray[resultIndex][1] = (int)q[index1, 1];
-                intArrayArray[resultIndex][2] = (int)q[index1, 2] - (int)q[index1, 0];
-                intArrayArray[resultIndex][3] = (int)q[index1, 3] - (int)q[index1, 1];
-                intArrayArray[resultIndex][7] = Argmax(q, index1, 4, n2 - 1);
+                boxes[resultIndex] = new int[8];
+                boxes[resultIndex][0] = (int)predictions[i, 0];
+                boxes[resultIndex][1] = (int)predictions[i, 1];
+                boxes[resultIndex][2] = (int)predictions[i, 2] - (int)predictions[i, 0];
+                boxes[resultIndex][3] = (int)predictions[i, 3] - (int)predictions[i, 1];
+                boxes[resultIndex][7] = Argmax(predictions, i, 4, valuesCount - 1);
                 ++resultIndex;
             }
         }
 
-        new BoxesSorter().OrderBoxes(intArrayArray);
-        @as = intArrayArray;
-        Array.Sort(@as, (r1, r2) =>
+        new BoxesSorter().OrderBoxes(boxes);
+        Array.Sort(boxes, (r1, r2) =>
         {
             var comp = r1[4].CompareTo(r2[4]);
 
@@ -184,49 +178,49 @@ internal class SegmentsDetector : ISegmentsDetector, IDisposable
         {
             using var mat = image.Clone();
 
-            for (int index = 0; index < @as.Length; ++index)
+            for (int index = 0; index < boxes.Length; ++index)
             {
-                Cv2.Rectangle(mat, new Rect(@as[index][0], @as[index][1], @as[index][2], @as[index][3]), Scalar.Red, 2);
+                Cv2.Rectangle(mat, new Rect(boxes[index][0], boxes[index][1], boxes[index][2], boxes[index][3]), Scalar.Red, 2);
             }
 
             mat.SaveToDebugFolder("with_boxes");
         }
 
-        return @as;
+        return boxes;
     }
 
     private static int Argmax(float[,] matrix, int rowIndex, int startColumn, int finishColumn)
     {
-        var num1 = matrix[rowIndex, startColumn];
-        var num2 = startColumn;
+        var max = matrix[rowIndex, startColumn];
+        var argmax = startColumn;
         for (var index = startColumn + 1; index <= finishColumn; ++index)
         {
-            if (matrix[rowIndex, index] > num1)
+            if (matrix[rowIndex, index] > max)
             {
-                num1 = matrix[rowIndex, index];
-                num2 = index;
+                max = matrix[rowIndex, index];
+                argmax = index;
             }
         }
-        return num2 - startColumn;
+        return argmax - startColumn;
     }
 
     private static (DenseTensor<float> detectorInput, float normalizer) PrepareImageForDetection(Mat image, int[] size, bool debug)
     {
-        var flag = Math.Min(1f, Math.Min((float)size[0] / image.Height, (float)size[1] / image.Width));
+        var scale = Math.Min(1f, Math.Min((float)size[0] / image.Height, (float)size[1] / image.Width));
 
         var imageToDetect = image;
 
-        if (flag < 1f)
+        if (scale < 1f)
         {
             imageToDetect = new Mat();
-            Cv2.Resize(image, imageToDetect, new Size(0, 0), flag, flag, InterpolationFlags.Cubic);
+            Cv2.Resize(image, imageToDetect, new Size(0, 0), scale, scale, InterpolationFlags.Cubic);
         }
 
         using var mat = new Mat();
 
         Cv2.CopyMakeBorder(imageToDetect, mat, 0, size[0] - imageToDetect.Height, 0, size[1] - imageToDetect.Width, BorderTypes.Constant, new Scalar(114.0, 114.0, 114.0));
 
-        if (flag < 1f)
+        if (scale < 1f)
         {
             imageToDetect.Dispose();
         }
@@ -236,7 +230,7 @@ internal class SegmentsDetector : ISegmentsDetector, IDisposable
             mat.SaveToDebugFolder("padded_for_detector");
         }
 
-        return (detectorInput: mat.ImageToTensorRGB(true), normalizer: flag);
+        return (detectorInput: mat.ImageToTensorRGB(true), normalizer: scale);
     }
 
     public void Dispose()
@@ -251,7 +245,7 @@ internal class SegmentsDetector : ISegmentsDetector, IDisposable
             _session.Value.Dispose();
         }
     }
-    private struct Element
+    private struct Candidate
     {
         public int Index;
         public float Conf;
