@@ -10,5 +10,5 @@ internal interface ITablesRecognizer
     /// <summary>
     /// Найти таблицы, распознать текст их ячеек и вырезать их из изображения
     /// </summary>
-    TablesRecognitionResult RecognizeTables(Mat image, Func<Mat, IReadOnlyList<Segment>> recogizeSegments);
+    TablesRecognitionResult RecognizeTables(Mat image, Func<Mat, IReadOnlyList<Segment>> recognizeSegments);
 }

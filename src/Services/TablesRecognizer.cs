@@ -16,7 +16,7 @@ class TablesRecognizer : ITablesRecognizer
         _options = options;
     }
 
-    public TablesRecognitionResult RecognizeTables(Mat image, Func<Mat, IReadOnlyList<Segment>> recogizeSegments)
+    public TablesRecognitionResult RecognizeTables(Mat image, Func<Mat, IReadOnlyList<Segment>> recognizeSegments)
     {
         var initialTables = FindTables(image);
         var tables = new List<Table>();
@@ -39,17 +39,17 @@ class TablesRecognizer : ITablesRecognizer
                 Cv2.ImWrite(Path.Combine(_options.DebugFolderPath ?? "", $"table{n}_with_joints.png"), imageCopy);
             }
 
-            var tableCells = FilterNeighboringJoints(joints);
+            var filteredJoints = FilterNeighboringJoints(joints);
 
 
-            var (verticalLines, horizontalLines) = FindLines(tableCells);
+            var (verticalLines, horizontalLines) = FindLines(filteredJoints);
 
             if (_options.Debug)
             {
                 var imageCopy = image.Clone();
-                for (int i = 0; i < tableCells.Length; i++)
+                for (int i = 0; i < filteredJoints.Length; i++)
                 {
-                    var joint = tableCells[i];
+                    var joint = filteredJoints[i];
                     Cv2.Circle(imageCopy, joint.X, joint.Y, 5, Scalar.Red, 5);
                 }
 
@@ -149,11 +149,10 @@ class TablesRecognizer : ITablesRecognizer
 
             if (_options.Debug)
             {
-                var imageCopy = tableImage.Clone();
-                Cv2.ImWrite(Path.Combine(_options.DebugFolderPath ?? "", $"table{n}.png"), imageCopy);
+                Cv2.ImWrite(Path.Combine(_options.DebugFolderPath ?? "", $"table{n}.png"), tableImage);
             }
 
-            var segments = recogizeSegments(tableImage);
+            var segments = recognizeSegments(tableImage);
 
             var table = BuildTable(cellsRects, cellsCoordinates, newVerticalLines, newHorizontalLines);
             BindTextToCells(table, segments);
@@ -203,13 +202,13 @@ class TablesRecognizer : ITablesRecognizer
         Cv2.Add(horizontal, vertical, mask);
 
         // Предполагаемые грани таблиц
-        Cv2.FindContours(mask, out OpenCvSharp.Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+        Cv2.FindContours(mask, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
         Mat intersections = new Mat();
         Cv2.BitwiseAnd(horizontal, vertical, intersections);
 
         // Найти точки соединения всех таблиц
-        Cv2.FindContours(intersections, out OpenCvSharp.Point[][] tableContours, out HierarchyIndex[] tableHierarchy, RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);
+        Cv2.FindContours(intersections, out OpenCvSharp.Point[][] tableContours, out _, RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);
 
         var centroids = tableContours.Select(contour =>
         {
@@ -225,8 +224,8 @@ class TablesRecognizer : ITablesRecognizer
         }).ToList();
 
         List<(Rect bbox, Point[] contour)> tables = new List<(Rect bbox, Point[] contour)>();
-        var list = contours.Select(x => Cv2.ContourArea(x, oriented: false)).ToArray();
-        Array.Sort(list, contours);
+        var areas = contours.Select(x => Cv2.ContourArea(x, oriented: false)).ToArray();
+        Array.Sort(areas, contours);
 
         foreach (var contour in contours)
         {
@@ -324,7 +323,7 @@ class TablesRecognizer : ITablesRecognizer
 
         Mat searchArea = new Mat(intersectionsMask, bbox);
 
-        Cv2.FindContours(searchArea, out OpenCvSharp.Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);
+        Cv2.FindContours(searchArea, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);
         if (contours.Length < 6)
         {
             // Ячейки (внутренние сгустки) не найдены
@@ -600,46 +599,20 @@ class TablesRecognizer : ITablesRecognizer
 
     private (List<(OpenCvSharp.Point, OpenCvSharp.Point)> verticalLines, List<(OpenCvSharp.Point, OpenCvSharp.Point)> horizontalLines) FindLines(OpenCvSharp.Point[] tableJoints)
     {
-        // Группировка горизонтальных линий
+        // Группировка вертикальных линий
         var sortedY = tableJoints.OrderBy(p => p.Y).ToArray();
 
-        var horizontalGroups = new List<List<OpenCvSharp.Point>> { new List<OpenCvSharp.Point> { sortedY[0] } };
+        var verticalGroups = new List<List<OpenCvSharp.Point>> { new List<OpenCvSharp.Point> { sortedY[0] } };
 
-        // Сначала группируем для горизонтальных линий
+        // Сначала группируем для вертикальных линий
         for (int i = 1; i < sortedY.Length; i++)
         {
             var pt = sortedY[i];
             bool added = false;
-            foreach (var group in horizontalGroups)
-            {
-                var (slope, _) = AngleDistance(pt, group.Last());
-                if (slope < 2)
-                {
-                    group.Add(pt);
-                    added = true;
-                    break;
-                }
-            }
-            if (!added)
-            {
-                horizontalGroups.Add(new List<OpenCvSharp.Point> { pt });
-            }
-        }
-
-        // Сортировка по X для горизонтальных групп
-        var sortedX = tableJoints.OrderBy(p => p.X).ToArray();
-
-        var verticalGroups = new List<List<OpenCvSharp.Point>> { new List<OpenCvSharp.Point> { sortedX[0] } };
-
-        // Затем группируем для вертикальных линий
-        for (int i = 1; i < sortedX.Length; i++)
-        {
-            var pt = sortedX[i];
-            bool added = false;
             foreach (var group in verticalGroups)
             {
-                var (_, tangent) = AngleDistance(pt, group.Last());
-                if (tangent < 2)
+                var (angle, _) = AngleDistance(pt, group.Last());
+                if (angle < 2)
                 {
                     group.Add(pt);
                     added = true;
@@ -652,18 +625,44 @@ class TablesRecognizer : ITablesRecognizer
             }
         }
 
+        // Сортировка по X для горизонтальных групп
+        var sortedX = tableJoints.OrderBy(p => p.X).ToArray();
+
+        var horizontalGroups = new List<List<OpenCvSharp.Point>> { new List<OpenCvSharp.Point> { sortedX[0] } };
+
+        // Затем группируем для горизонтальных линий
+        for (int i = 1; i < sortedX.Length; i++)
+        {
+            var pt = sortedX[i];
+            bool added = false;
+            foreach (var group in horizontalGroups)
+            {
+                var (_, tangent) = AngleDistance(pt, group.Last());
+                if (tangent < 2)
+                {
+                    group.Add(pt);
+                    added = true;
+                    break;
+                }
+            }
+            if (!added)
+            {
+                horizontalGroups.Add(new List<OpenCvSharp.Point> { pt });
+            }
+        }
+
         // Создаём точки линий для горизонтальных и вертикальных групп
-        var horizontalLines = horizontalGroups
+        var verticalLines = verticalGroups
             .Where(group => group.Count > 1) // Фильтруем линии с более чем 1 точкой
             .Select(group => (group.OrderBy(point => point.Y).First(), group.OrderBy(point => point.Y).Last()))
             .ToList();
 
-        var verticalLines = verticalGroups
+        var horizontalLines = horizontalGroups
             .Where(group => group.Count > 1) // Фильтруем линии с более чем 1 точкой
             .Select(group => (group.OrderBy(point => point.X).First(), group.OrderBy(point => point.X).Last()))
             .ToList();
 
-        return (horizontalLines, verticalLines);
+        return (verticalLines, horizontalLines);
     }
 
     private (double, double) AngleDistance(OpenCvSharp.Point point1, OpenCvSharp.Point point2)
@@ -734,10 +733,10 @@ class TablesRecognizer : ITablesRecognizer
     private List<OpenCvSharp.Point> FindIntersections(List<(OpenCvSharp.Point, OpenCvSharp.Point)> verticalLines, List<(OpenCvSharp.Point, OpenCvSharp.Point)> horizontalLines, Size dsize)
     {
         var intersections = new List<OpenCvSharp.Point>();
-        foreach (var vertial in verticalLines)
+        foreach (var vertical in verticalLines)
         {
-            var p1 = vertial.Item1;
-            var p2 = vertial.Item2;
+            var p1 = vertical.Item1;
+            var p2 = vertical.Item2;
 
             int dY = p2.Y - p1.Y;
             int dX = p2.X - p1.X;
@@ -835,14 +834,14 @@ class TablesRecognizer : ITablesRecognizer
 
         if (width < height)
         {
-            for (int col = 0; col < height; col++)
+            for (int row = 0; row < height; row++)
             {
-                var colMin = byte.MaxValue;
-                for (int row = 0; row < width; row++)
+                var rowMin = byte.MaxValue;
+                for (int col = 0; col < width; col++)
                 {
-                    colMin = Math.Min(submat.Get<byte>(col, row), colMin);
+                    rowMin = Math.Min(submat.Get<byte>(row, col), rowMin);
                 }
-                minSpacing += colMin;
+                minSpacing += rowMin;
             }
 
             double averageSpacing = minSpacing / (double)height;
@@ -850,14 +849,14 @@ class TablesRecognizer : ITablesRecognizer
         }
         else
         {
-            for (int row = 0; row < width; row++)
+            for (int col = 0; col < width; col++)
             {
-                var rowMin = byte.MaxValue;
-                for (int col = 0; col < height; col++)
+                var colMin = byte.MaxValue;
+                for (int row = 0; row < height; row++)
                 {
-                    rowMin = Math.Min(submat.Get<byte>(col, row), rowMin);
+                    colMin = Math.Min(submat.Get<byte>(row, col), colMin);
                 }
-                minSpacing += rowMin;
+                minSpacing += colMin;
             }
 
             double averageSpacing = minSpacing / (double)width;
@@ -1134,7 +1133,7 @@ class TablesRecognizer : ITablesRecognizer
         int R = yCenters.Length;
         int N = points.Length;
 
-        // Желательное кол-во консрукций на контроле строк.
+        // Желаемое число столбцов: точек на одну строку
         int targetColumns = Math.Max(1, N / R);
 
         var xs = points.Select(p => (double)p.X).ToArray();
@@ -1432,8 +1431,8 @@ class TablesRecognizer : ITablesRecognizer
                         yFill = rowCenters[r];
                     }
 
-                    filledGrid[c][r].X = (int)Math.Round((double)xFill);
-                    filledGrid[c][r].Y = (int)Math.Round((double)yFill);
+                    filledGrid[c][r].X = (int)Math.Round(xFill.Value);
+                    filledGrid[c][r].Y = (int)Math.Round(yFill.Value);
                 }
             }
         }
