@@ -3,7 +3,6 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 
@@ -65,12 +64,7 @@ namespace Cyriren.AI.OCR.Recognizer
                 return Array.Empty<Segment>();
             }
 
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-
             List<string> results = new List<string>();
-            List<Mat> regionImages = new List<Mat>();
-            List<int> modelNumbers = new List<int>();
 
             List<Mat> recognitionBatch = new List<Mat>();
             const int maxBatchSize = 64;
@@ -102,7 +96,6 @@ namespace Cyriren.AI.OCR.Recognizer
                     for (int j = 0; j < tensorResult.Dimensions[0]; j++)
                     {
                         int modelIndex = (int)tensorResult[j];
-                        modelNumbers.Add(modelIndex);
 
                         if (modelIndex == 1 || _config.UseOnlyTypeWrittenRuModel)
                         {
@@ -133,11 +126,9 @@ namespace Cyriren.AI.OCR.Recognizer
 
 
                 using var region = new Mat(image, new Rect(boxes[i][0], boxes[i][1], boxes[i][2], boxes[i][3]));
-                using var regionImage1 = region.Clone();
-                regionImages.Add(regionImage1);
+                using var regionImage = region.Clone();
 
-                var regionImage = PrepareImageForRecognition(regionImage1, _config.ClassificationModel.InputShape);
-                recognitionBatch.Add(regionImage);
+                recognitionBatch.Add(PrepareImageForRecognition(regionImage, _config.ClassificationModel.InputShape));
 
             }
 
@@ -148,35 +139,33 @@ namespace Cyriren.AI.OCR.Recognizer
 
         private static Mat PrepareImageForRecognition(Mat image, int[] size)
         {
-            float h = (float)size[0] / (float)image.Height;
-            float w = (float)size[1] / (float)image.Width;
+            float h = (float)size[0] / image.Height;
+            float w = (float)size[1] / image.Width;
             float coef = Math.Min(h, w);
 
-            var newImage = image;
-
-            newImage = new Mat();
-            Cv2.Resize(image, newImage, new Size(0, 0), coef, coef, InterpolationFlags.Cubic);
+            var resized = new Mat();
+            Cv2.Resize(image, resized, new Size(0, 0), coef, coef, InterpolationFlags.Cubic);
 
 
-            var newImage1 = newImage;
-            if (size[1] - newImage.Width > 0)
+            var paddedRight = resized;
+            if (size[1] - resized.Width > 0)
             {
-                newImage1 = new Mat();
-                Cv2.CopyMakeBorder(newImage, newImage1, 0, 0, 0, size[1] - newImage.Width,
+                paddedRight = new Mat();
+                Cv2.CopyMakeBorder(resized, paddedRight, 0, 0, 0, size[1] - resized.Width,
                     BorderTypes.Constant, new Scalar(0, 0, 0));
-                newImage.Dispose();
+                resized.Dispose();
             }
 
-            var newImage2 = newImage1;
-            if (size[0] - newImage1.Height > 0)
+            var paddedBottom = paddedRight;
+            if (size[0] - paddedRight.Height > 0)
             {
-                newImage2 = new Mat();
-                Cv2.CopyMakeBorder(newImage1, newImage2, 0, size[0] - newImage1.Height, 0, 0,
+                paddedBottom = new Mat();
+                Cv2.CopyMakeBorder(paddedRight, paddedBottom, 0, size[0] - paddedRight.Height, 0, 0,
                     BorderTypes.Constant, new Scalar(255, 255, 255));
-                newImage1.Dispose();
+                paddedRight.Dispose();
             }
 
-            return newImage2;
+            return paddedBottom;
         }
 
 
@@ -188,11 +177,11 @@ namespace Cyriren.AI.OCR.Recognizer
             int[] coordinates = new int[4];
             coordinates[1] = 0;
 
-            for (int num = 0; num < images.Length; num++)
+            for (int n = 0; n < images.Length; n++)
             {
-                coordinates[0] = num;
+                coordinates[0] = n;
 
-                var img = images[num];
+                var img = images[n];
                 int width = img.Width;
                 int height = img.Height;
 

@@ -48,12 +48,12 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
             }
 
             // Inference
-            using var image1 = OrtValue.CreateTensorValueFromMemory(
+            using var imageInput = OrtValue.CreateTensorValueFromMemory(
                 OrtMemoryInfo.DefaultInstance,
                 imageData.Buffer,
                 [1, _config.Parameters.InputShape[0], _config.Parameters.InputShape[1], 1] // (N x H x W x C)
             );
-            using var image2 = OrtValue.CreateTensorValueFromMemory(
+            using var fieldInput = OrtValue.CreateTensorValueFromMemory(
                 OrtMemoryInfo.DefaultInstance,
                 fieldData.Buffer,
                 [1, 100, 2]
@@ -61,8 +61,8 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
 
             var inputs = new Dictionary<string, OrtValue>
             {
-                { "image_data", image1 },
-                { "field_data", image2 }
+                { "image_data", imageInput },
+                { "field_data", fieldInput }
             };
 
             using var options = new RunOptions();
@@ -103,27 +103,26 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
         private static Mat PrepareImageForRecognition(Mat image, int[] size)
         {
             var resizeFactor = Math.Min(size[0] / (float)image.Height, size[1] / (float)image.Width);
-            var resized = image;
-            resized = new Mat();
+            var resized = new Mat();
             Cv2.Resize(image, resized, new Size(0, 0), resizeFactor, resizeFactor, InterpolationFlags.Cubic);
 
-            var left = resized;
+            var paddedRight = resized;
             if (size[1] - resized.Width > 0)
             {
-                left = new Mat();
-                Cv2.CopyMakeBorder(resized, left, 0, 0, 0, size[1] - resized.Width, BorderTypes.Constant, Scalar.FromRgb(0, 0, 0));
+                paddedRight = new Mat();
+                Cv2.CopyMakeBorder(resized, paddedRight, 0, 0, 0, size[1] - resized.Width, BorderTypes.Constant, Scalar.FromRgb(0, 0, 0));
                 resized.Dispose();
             }
 
-            var top = left;
-            if (size[0] - left.Height > 0)
+            var paddedBottom = paddedRight;
+            if (size[0] - paddedRight.Height > 0)
             {
-                top = new Mat();
-                Cv2.CopyMakeBorder(left, top, 0, size[0] - left.Height, 0, 0, BorderTypes.Constant, Scalar.FromRgb(255, 255, 255));
-                left.Dispose();
+                paddedBottom = new Mat();
+                Cv2.CopyMakeBorder(paddedRight, paddedBottom, 0, size[0] - paddedRight.Height, 0, 0, BorderTypes.Constant, Scalar.FromRgb(255, 255, 255));
+                paddedRight.Dispose();
             }
 
-            return top;
+            return paddedBottom;
         }
 
         private static DenseTensor<float> ImagesToTensorGrayscale(Mat[] images)
@@ -150,12 +149,12 @@ namespace Cyriren.AI.OCR.FixDocuments.Mrz
                             var pixelPosition = (i * width + j) * 3;
                             idx[2] = j;
 
-                            // Transform to grayscale combining channels
-                            var bNorm = dataPointerPtr[pixelPosition + 2]; // Scale from [0, 255] to [0, 1]
-                            var gNorm = dataPointerPtr[pixelPosition + 1];
-                            var rNorm = dataPointerPtr[pixelPosition];
+                            // Transform to grayscale combining channels (kR, kG, kB also scale from [0, 255] to [0, 1])
+                            var red = dataPointerPtr[pixelPosition + 2];
+                            var green = dataPointerPtr[pixelPosition + 1];
+                            var blue = dataPointerPtr[pixelPosition];
 
-                            imageData[idx] = bNorm * kR + gNorm * kG + rNorm * kB;
+                            imageData[idx] = red * kR + green * kG + blue * kB;
                         }
                     }
                 }

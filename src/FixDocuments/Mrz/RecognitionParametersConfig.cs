@@ -15,6 +15,6 @@ internal record RecognitionParametersConfig
     /// <summary>
     /// Алфавит
     /// </summary>
-    /// <seealso cref="Recognizer.TextRecognizer.Alphabets"/>
+    /// <seealso cref="Recognizer.RecognitionParametersConfig.Alphabets"/>
     public string[] Alphabets { get; init; } = [ "0123456789<ABCDEFGHIJKLMNOPQRSTUVWXYZ" ];
 }
