@@ -1,5 +1,3 @@
-using Cyriren.AI.OCR;
-
 namespace Cyriren.AI.OCR;
 
 /// <summary>

@@ -15,9 +15,9 @@ public class Document
         get
         {
             var text = new StringBuilder();
-            foreach (var segment in Pages)
+            foreach (var page in Pages)
             {
-                text.Append(segment.Text);
+                text.Append(page.Text);
                 text.AppendLine("__________________________________________________________");
             }
         

@@ -44,7 +44,6 @@ public static class Engine
     
     public static IDocumentRecognizer BuildDocumentRecognizer(DocumentRecognizerConfig? config = null)
     {
-        _ = new SpellCorrector(Path.Combine("Services", "Spell", "Weights", "model_lzma"));
         return new DocumentRecognizer(
             new OcrServices(
                 new ImageDeskewer(),

@@ -10,13 +10,13 @@ namespace Cyriren.AI.OCR;
 
 internal static class ExtensionMethods
 {
-    public static int Argmax(this Tensor<float> tensor, int dimentionIndex, int[] tensorIndices)
+    public static int Argmax(this Tensor<float> tensor, int dimensionIndex, int[] tensorIndices)
     {
         var max = 0f;
         var argmax = 0;
-        for (var row = 0; row < tensor.Dimensions[dimentionIndex]; row++)
+        for (var row = 0; row < tensor.Dimensions[dimensionIndex]; row++)
         {
-            tensorIndices[dimentionIndex] = row;
+            tensorIndices[dimensionIndex] = row;
             if (tensor[tensorIndices] > max)
             {
                 max = tensor[tensorIndices];
@@ -95,8 +95,8 @@ internal static class ExtensionMethods
             result = new DenseTensor<float>([images.Length, images[0].Height, images[0].Width, 3], false);
 
         var colorIndex = colorIndexBeforeSize ? 1 : 3;
-        var widthIndex = colorIndexBeforeSize ? 2 : 1;
-        var heightIndex = colorIndexBeforeSize ? 3 : 2;
+        var heightIndex = colorIndexBeforeSize ? 2 : 1;
+        var widthIndex = colorIndexBeforeSize ? 3 : 2;
         var indices = new int[4];
         
         for (var n = 0; n < images.Length; n++)
@@ -110,13 +110,13 @@ internal static class ExtensionMethods
 
             for (var row = 0; row < height; row++)
             {
-                indices[widthIndex] = row;
+                indices[heightIndex] = row;
                 
                 for (var col = 0; col < width; col++)
                 {
                     var i = (row * width + col) * 3;
 
-                    indices[heightIndex] = col;
+                    indices[widthIndex] = col;
 
                     indices[colorIndex] = 0;
                     result[indices] = ptr[i + 2] / scale;

@@ -1,9 +1,7 @@
 using System.Collections.Frozen;
-using ExtensionMethods = Cyriren.AI.OCR.ExtensionMethods;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
 using Cyriren.AI.OCR.Correspondence.Detector;
-using PointF = System.Drawing.PointF;
 
 namespace Cyriren.AI.OCR.Correspondence;
 
@@ -90,8 +88,7 @@ internal class CorrespondenceParser : ICorrespondenceParser
     {
         List<ITextBlock> words = [];
 
-        var w = _ocr.RecognizeSegments(images.First());
-        words.AddRange(w);
+        words.AddRange(_ocr.RecognizeSegments(images.First()));
         var wordsStrs = words.Select(x => x.Text).ToList();
 
         if (!_correspondenceDetector.CheckCorrespondence(wordsStrs))

@@ -49,7 +49,7 @@ public class LlavaInteractiveModeExecute
                 You must return answer as valid JSON format and don't return any additional symbols. If you don't find some entities, just insert ""Не найдено"" as this entity value.
             ASSISTANT:";
 
-        var imageBase64String = Convert.ToBase64String(File.ReadAllBytes(imagePath));
+        var imageBytes = File.ReadAllBytes(imagePath);
 
         ModelParams parameters = new(modelPath);
         parameters.GpuLayerCount = 29;
@@ -59,7 +59,7 @@ public class LlavaInteractiveModeExecute
         using var clipModel = await MtmdWeights.LoadFromFileAsync(multiModalProj, model, LLama.Native.MtmdContextParams.Default());
         
         var ex = new InteractiveExecutor(context, clipModel);
-        ex.Embeds.Add(clipModel.LoadMedia(Convert.FromBase64String(imageBase64String)));
+        ex.Embeds.Add(clipModel.LoadMedia(imageBytes));
 
         Console.ForegroundColor = ConsoleColor.Yellow;
         Console.WriteLine("The executor has been enabled. In this example, the prompt is printed, the maximum tokens is set to {0} and the context size is {1}.", 2048, parameters.ContextSize );

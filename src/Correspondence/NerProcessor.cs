@@ -17,23 +17,23 @@ namespace Cyriren.AI.OCR.Correspondence {
                 ? nerWithIdx["ORG"][0]
                 : [0];
 
-            var closestDate = FindNearestEntitiy("DS", parentIdx, nerDict, nerWithIdx, distThresh: 10, direction: "forward");
+            var closestDate = FindNearestEntity("DS", parentIdx, nerDict, nerWithIdx, distThresh: 10, direction: "forward");
             if (closestDate != "Не найдено")
                 correspondence.SenderOrganization += $" [{closestDate}]";
 
-            correspondence.OrgPhone = FindNearestEntitiy("PHN", parentIdx, nerDict, nerWithIdx,
+            correspondence.OrgPhone = FindNearestEntity("PHN", parentIdx, nerDict, nerWithIdx,
                 distThresh: Math.Max((int)(0.2 * inputWords.Count), 20));
 
-            correspondence.Inn = FindNearestEntitiy("INN", parentIdx, nerDict, nerWithIdx,
+            correspondence.Inn = FindNearestEntity("INN", parentIdx, nerDict, nerWithIdx,
                 distThresh: Math.Max((int)(0.4 * inputWords.Count), 20));
 
-            correspondence.Kpp = FindNearestEntitiy("KPP", parentIdx, nerDict, nerWithIdx,
+            correspondence.Kpp = FindNearestEntity("KPP", parentIdx, nerDict, nerWithIdx,
                 distThresh: Math.Max((int)(0.4 * inputWords.Count), 20));
 
-            correspondence.OrgMail = FindNearestEntitiy("MAIL", parentIdx, nerDict, nerWithIdx,
+            correspondence.OrgMail = FindNearestEntity("MAIL", parentIdx, nerDict, nerWithIdx,
                 distThresh: Math.Max((int)(0.4 * inputWords.Count), 20));
 
-            correspondence.Location = FindNearestEntitiy("LOC", parentIdx, nerDict, nerWithIdx,
+            correspondence.Location = FindNearestEntity("LOC", parentIdx, nerDict, nerWithIdx,
                 distThresh: Math.Max((int)(0.4 * inputWords.Count), 20));
 
             correspondence.SenderNumber = nerDict.ContainsKey("MN") && nerDict["MN"].Count > 0
@@ -65,10 +65,10 @@ namespace Cyriren.AI.OCR.Correspondence {
                 var adr = new CorrespondenceAddressee();
                 adr.Name = name;
 
-                adr.JobTitle = FindNearestEntitiy("JT", idx, nerDict, nerWithIdx,
+                adr.JobTitle = FindNearestEntity("JT", idx, nerDict, nerWithIdx,
                     distThresh: 10, direction: "backward");
 
-                adr.Org = FindNearestEntitiy("ORG", idx, nerDict, nerWithIdx,
+                adr.Org = FindNearestEntity("ORG", idx, nerDict, nerWithIdx,
                     distThresh: 5, direction: "backward");
 
                 correspondence.Addressee.Add(adr);
@@ -93,10 +93,10 @@ namespace Cyriren.AI.OCR.Correspondence {
                 var snd = new CorrespondenceSender();
                 snd.Name = name;
 
-                snd.JobTitle = FindNearestEntitiy("JT", idx, nerDict, nerWithIdx,
+                snd.JobTitle = FindNearestEntity("JT", idx, nerDict, nerWithIdx,
                     distThresh: 10, direction: "backward");
 
-                snd.Org = FindNearestEntitiy("ORG", idx, nerDict, nerWithIdx,
+                snd.Org = FindNearestEntity("ORG", idx, nerDict, nerWithIdx,
                     distThresh: 5, direction: "backward");
 
                 correspondence.Sender.Add(snd);
@@ -112,12 +112,12 @@ namespace Cyriren.AI.OCR.Correspondence {
 
             if (nerDict.ContainsKey("EXR") && nerDict["EXR"].Count > 0)
             {
-                var exparentIdx = nerWithIdx["EXR"][0];
+                var executorIdx = nerWithIdx["EXR"][0];
 
-                correspondence.Executor.Phone = FindNearestEntitiy("PHN", exparentIdx, nerDict, nerWithIdx,
+                correspondence.Executor.Phone = FindNearestEntity("PHN", executorIdx, nerDict, nerWithIdx,
                     distThresh: 10, direction: "forward");
 
-                correspondence.Executor.Email = FindNearestEntitiy("MAIL", exparentIdx, nerDict, nerWithIdx,
+                correspondence.Executor.Email = FindNearestEntity("MAIL", executorIdx, nerDict, nerWithIdx,
                     distThresh: 10, direction: "forward");
             }
 
@@ -241,7 +241,7 @@ namespace Cyriren.AI.OCR.Correspondence {
             return ("Не найдено", distThresh + 1);
         }
 
-        public static string FindNearestEntitiy(
+        public static string FindNearestEntity(
             string entTag,
             List<int> parentIdx,
             Dictionary<string, List<string>> nerDict,

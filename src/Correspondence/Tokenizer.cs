@@ -46,7 +46,7 @@ namespace Cyriren.AI.OCR.Correspondence {
                 if (string.IsNullOrEmpty(text[i]))
                     continue;
 
-                var tempTokens = ((Microsoft.ML.Tokenizers.Tokenizer)_sentencePiece)
+                var tempTokens = _sentencePiece
                     .EncodeToIds(text[i], considerPreTokenization: true, considerNormalization: true)
                     .Select(id => id + _fairseqOffset)
                     .ToList();
@@ -62,7 +62,7 @@ namespace Cyriren.AI.OCR.Correspondence {
             wordIdsList.Insert(0, null);
             wordIdsList.Add(null);
 
-            var attentionMask = inputTokens.Select(id => id != 1 ? 1 : 0).ToList();
+            var attentionMask = inputTokens.Select(id => id != PadTokenId ? 1 : 0).ToList();
 
             return new TokenizationResult
             {

@@ -9,7 +9,7 @@ namespace Cyriren.AI.OCR.Documents;
 
 internal class DocumentRecognizer : IDocumentRecognizer, IDisposable
     {
-        private bool _disposable;
+        private bool _disposed;
         private readonly IOcrServices _ocr;
         private readonly IImagesLoader _imagesLoader;
         private readonly DocumentRecognizerConfig _config;
@@ -69,18 +69,16 @@ internal class DocumentRecognizer : IDocumentRecognizer, IDisposable
             var recognizedSegments = _ocr.RecognizeSegments(images.First());
             allTextBlocks.AddRange(recognizedSegments);
 
-            var segments = allTextBlocks.Select(x => x.Text).ToList();
-
             return _ocr.RecognizeDocument(images);
         }
 
         public void Dispose()
         {
-            if (_disposable)
+            if (_disposed)
             {
                 return;
             }
-            _disposable = true;
+            _disposed = true;
             _ocr.Dispose();
         }
     }

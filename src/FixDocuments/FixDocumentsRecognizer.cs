@@ -136,7 +136,7 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                 });
                     
                 var props = new Dictionary<string, string>();
-                foreach (var (fieldName, bxs) in categorizedDoc.Boxes)
+                foreach (var (fieldName, fieldBoxes) in categorizedDoc.Boxes)
                 {
                     var field = categorizedDoc.Pattern.Fields[fieldName][0];
                     if (field.Model == "")
@@ -149,30 +149,30 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                         imageToRecognize = rotatedImg.Value;
                     }
                         
-                    var boxess = new int[bxs.Count][];
-                    for (int j = 0; j < bxs.Count; j++)
+                    var boxesToRecognize = new int[fieldBoxes.Count][];
+                    for (int j = 0; j < fieldBoxes.Count; j++)
                     {
-                        var b = bxs[j];
+                        var b = fieldBoxes[j];
                             
                         if (field.Rotate)
                         {
                             // magic here coz rotation
-                            boxess[j] = new[] { b[1], localizedImage.Width - b[0] - b[2], b[3], b[2], 0, 0, 0 };
+                            boxesToRecognize[j] = new[] { b[1], localizedImage.Width - b[0] - b[2], b[3], b[2], 0, 0, 0 };
                         }
                         else
                         {
-                            boxess[j] = new[] { b[0], b[1], b[2], b[3], 0, 0, 0 };
+                            boxesToRecognize[j] = new[] { b[0], b[1], b[2], b[3], 0, 0, 0 };
                         }
                     }
                         
                     // Упорядочиваем боксы по координате Y
-                    Array.Sort(boxess, (x, y) => x[1].CompareTo(y[1]));
+                    Array.Sort(boxesToRecognize, (x, y) => x[1].CompareTo(y[1]));
                            
                     if (field.Name.StartsWith("mrz"))
                     {
                         var textType = field.Name.Last() == '1' ? MrzType.Type1 : MrzType.Type3;
                         
-                        var text = _mrzRecognizer.Recognize(boxess[0], textType, imageToRecognize, _config.Debug);
+                        var text = _mrzRecognizer.Recognize(boxesToRecognize[0], textType, imageToRecognize, _config.Debug);
 
                         props[fieldName] = text;
 
@@ -183,22 +183,22 @@ internal class FixDocumentsRecognizer : IFixDocumentsRecognizer
                     }
                     else
                     {
-                        boxess = boxess.SelectMany(x => SplitLongSegment(imageToRecognize, x)).ToArray();
+                        boxesToRecognize = boxesToRecognize.SelectMany(x => SplitLongSegment(imageToRecognize, x)).ToArray();
 
                         if (_config.Debug)
                         {
                             using var m = imageToRecognize.Clone();
                             
-                            for (int j = 0; j < boxess.Length; j++)
+                            for (int j = 0; j < boxesToRecognize.Length; j++)
                             {
-                                var b = boxess[j];
+                                var b = boxesToRecognize[j];
                                 Cv2.Rectangle(m, new Rect(b[0], b[1], b[2], b[3]), Scalar.Red, 2, LineTypes.Link8, 0);
                             }
                             
                             m.SaveToDebugFolder("with_issuer");
                         }
 
-                        var segments = _segmentsRecognizer.RecognizeSegments(boxess, imageToRecognize, field.Whitelist);
+                        var segments = _segmentsRecognizer.RecognizeSegments(boxesToRecognize, imageToRecognize, field.Whitelist);
 
                         props[fieldName] = string.Join(" ", segments.Select(x => x.Text));
 

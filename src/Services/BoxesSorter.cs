@@ -52,13 +52,13 @@ internal class BoxesSorter
         var metaData = new List<(int, int, int)>();
         for (int par_idx = 0; par_idx < paragraphs.Count; par_idx++) {
             for (int line_idx = 0; line_idx < paragraphs[par_idx].Count; line_idx++) {
-                var parag = paragraphs[par_idx][line_idx].Item2;
-                for (int word_idx = 0; word_idx < parag.Count; word_idx++) {
-                    sortedIds.Add(parag[word_idx]);
+                var lineWords = paragraphs[par_idx][line_idx].Item2;
+                for (int word_idx = 0; word_idx < lineWords.Count; word_idx++) {
+                    sortedIds.Add(lineWords[word_idx]);
                     metaData.Add((par_idx, line_idx, word_idx));
-                    boxes[parag[word_idx]][4] = par_idx;
-                    boxes[parag[word_idx]][5] = line_idx;
-                    boxes[parag[word_idx]][6] = word_idx;
+                    boxes[lineWords[word_idx]][4] = par_idx;
+                    boxes[lineWords[word_idx]][5] = line_idx;
+                    boxes[lineWords[word_idx]][6] = word_idx;
                 }
             }
         }

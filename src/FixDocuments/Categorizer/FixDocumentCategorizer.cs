@@ -219,12 +219,12 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 			.Select(kvp => kvp.Key)
 			.ToList();
 
-		var costMatrix1 = new float[nonMultirowFields.Count + multiRowFields.Count * 3, pointsMap.Count];
-		for (var i = 0; i < costMatrix1.GetLength(0); i++)
+		var fieldsCostMatrix = new float[nonMultirowFields.Count + multiRowFields.Count * 3, pointsMap.Count];
+		for (var i = 0; i < fieldsCostMatrix.GetLength(0); i++)
 		{
-			for (var j = 0; j < costMatrix1.GetLength(1); j++)
+			for (var j = 0; j < fieldsCostMatrix.GetLength(1); j++)
 			{
-				costMatrix1[i, j] = float.MaxValue;
+				fieldsCostMatrix[i, j] = float.MaxValue;
 			}
 		}
 
@@ -233,7 +233,7 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 			var fieldName = nonMultirowFields[i];
 			for (var j = 0; j < pointsMap.Count; j++)
 			{
-				costMatrix1[i, j] = EuclideanDistance(pointsMap[j], fieldsMap[fieldName][0]);
+				fieldsCostMatrix[i, j] = EuclideanDistance(pointsMap[j], fieldsMap[fieldName][0]);
 			}
 		}
 
@@ -247,18 +247,18 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 				multiRowsMap.Add(fieldName);
 				for (var j = 0; j < pointsMap.Count; j++)
 				{
-					costMatrix1[nonMultirowFields.Count + multiRowsStart, j] = EuclideanDistance(pointsMap[j], fieldsMap[fieldName][0]);
+					fieldsCostMatrix[nonMultirowFields.Count + multiRowsStart, j] = EuclideanDistance(pointsMap[j], fieldsMap[fieldName][0]);
 				}
 
 				multiRowsStart += 1;
 			}
 		}
 
-		(int[] assignments1, double totalCost1) = LinearSumAssignment(Transpose(costMatrix1));
-		var pointMapped1 = new Dictionary<string, List<int[]>>();
-		for (var i = 0; i < assignments1.Length; i++)
+		(int[] pointAssignments, double fieldsCost) = LinearSumAssignment(Transpose(fieldsCostMatrix));
+		var multiRowPointMapped = new Dictionary<string, List<int[]>>();
+		for (var i = 0; i < pointAssignments.Length; i++)
 		{
-			var assignment = assignments1[i];
+			var assignment = pointAssignments[i];
 			if (assignment < 0)
 			{
 				continue;
@@ -277,31 +277,31 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 			else
 			{
 				var fieldName = multiRowsMap[assignment - nonMultirowFields.Count];
-				if (!pointMapped1.ContainsKey(fieldName))
+				if (!multiRowPointMapped.ContainsKey(fieldName))
 				{
-					pointMapped1[fieldName] = new List<int[]>();
+					multiRowPointMapped[fieldName] = new List<int[]>();
 				}
 
-				pointMapped1[fieldName].Add(pointsMap[i].ToArray());
+				multiRowPointMapped[fieldName].Add(pointsMap[i].ToArray());
 			}
 		}
 
-		foreach (var kvp in pointMapped1)
+		foreach (var kvp in multiRowPointMapped)
 		{
 			var key = kvp.Key;
-			if (pointMapped1.TryGetValue(key, out List<int[]> value))
+			if (multiRowPointMapped.TryGetValue(key, out List<int[]> value))
 			{
-				pointMapped1[key] = value.OrderBy(x => x[1]).ToList();
+				multiRowPointMapped[key] = value.OrderBy(x => x[1]).ToList();
 			}
 		}
 
-		foreach (var kvp in pointMapped1)
+		foreach (var kvp in multiRowPointMapped)
 		{
 			pointMapped[kvp.Key] = kvp.Value;
 		}
 
-		cost = totalCost1 + cost;
-		var totalMapped = Math.Max(1, assignments1.Where(x => x >= 0).Count());
+		cost = fieldsCost + cost;
+		var totalMapped = Math.Max(1, pointAssignments.Where(x => x >= 0).Count());
 
 		cost /= totalMapped + nonMultirowMapped;
 		cost /= (totalMapped + nonMultirowMapped) / (double)Math.Max(fields.Count, boxes.Length);
@@ -516,32 +516,32 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 
 		var sums = result.Take(halfLen).ToArray();
 		var stds = result.Skip(halfLen).Take(halfLen).ToArray();
-		var zeroIndices = new List<int>();
+		var zeroSumIndices = new List<int>();
 		for (var i = 0; i < sums.Length; i++)
 		{
 			if (sums[i].All(x => x == 0))
 			{
-				zeroIndices.Add(i);
+				zeroSumIndices.Add(i);
 			}
 		}
 
-		var zeroIndices0 = new List<int>();
-		for (var i1 = 0; i1 < stds.Length; i1++)
+		var zeroStdIndices = new List<int>();
+		for (var i = 0; i < stds.Length; i++)
 		{
-			if (stds[i1].All(x => x == 0))
+			if (stds[i].All(x => x == 0))
 			{
-				zeroIndices0.Add(i1);
+				zeroStdIndices.Add(i);
 			}
 		}
 
 		var toDelIdx = new HashSet<int>();
-		foreach (var idx in zeroIndices)
+		foreach (var idx in zeroSumIndices)
 		{
 			toDelIdx.Add(idx);
 			toDelIdx.Add(idx + sums.Length);
 		}
 
-		foreach (var idx in zeroIndices0)
+		foreach (var idx in zeroStdIndices)
 		{
 			toDelIdx.Add(idx + halfLen);
 			toDelIdx.Add(idx + halfLen + sums.Length);
@@ -575,15 +575,15 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 		}
 
 		var half = stdResults.Count / 2;
-		float flipped0 = 0;
+		float flippedVotes = 0;
 		for (var i = 0; i < half; i++)
 		{
 			var val1 = stdResults[i];
 			var val2 = stdResults[i + half];
-			flipped0 += val1 > val2 ? 1 : 0;
+			flippedVotes += val1 > val2 ? 1 : 0;
 		}
 
-		return (flipped0 / half) > 0.5f;
+		return (flippedVotes / half) > 0.5f;
 	}
 
 	private static IEnumerable<int[]> RotateBoxes180(List<int[]> boxes, int[] shape)

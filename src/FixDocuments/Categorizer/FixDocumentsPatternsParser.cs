@@ -56,7 +56,7 @@ internal class FixDocumentsPatternsParser
 				patterns.Add(patternDict[patternKey]);
 			}
 
-			var recordFields = new DocumentPatternField
+			var field = new DocumentPatternField
 			{
 				Name = category,
 				Model = model,
@@ -70,7 +70,7 @@ internal class FixDocumentsPatternsParser
 				W = w,
 				H = h
 			};
-			patternDict[patternKey].Fields.GetOrAdd(category, _ => new List<DocumentPatternField>()).Add(recordFields);
+			patternDict[patternKey].Fields.GetOrAdd(category, _ => new List<DocumentPatternField>()).Add(field);
 		}
 
 		return patterns;

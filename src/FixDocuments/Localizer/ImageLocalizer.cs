@@ -115,12 +115,12 @@ internal class ImageLocalizer : IImageLocalizer
         Cv2.Resize(img, resized, inputShape, 0, 0, InterpolationFlags.Area);
 
         // Step 2: Convert image to tensor
-        DenseTensor<float> tensorDataBgr = resized.ImageToTensorRGB(normalize: false);
+        DenseTensor<float> tensorDataRgb = resized.ImageToTensorRGB(normalize: false);
 
         // Step 3: Prepare and define input to UNet model
         var onnxInput = new List<NamedOnnxValue>
         {
-            NamedOnnxValue.CreateFromTensor("image_data", tensorDataBgr)
+            NamedOnnxValue.CreateFromTensor("image_data", tensorDataRgb)
         };
 
         // Step 4: Run model and work with predicted values: create image from tensor and turn 3 channel image into single channel

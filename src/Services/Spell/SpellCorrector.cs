@@ -39,17 +39,17 @@ internal class SpellCorrector : ISpellCorrector
 
         for (var sentenceInd = 0; sentenceInd < fixedTokenizedText.Count; sentenceInd++)
         {
-            var sentece = fixedTokenizedText[sentenceInd];
+            var sentence = fixedTokenizedText[sentenceInd];
             var origSentence = origTokenizedText[sentenceInd];
-            for (var i = 0; i < sentece.Count; i++)
+            for (var i = 0; i < sentence.Count; i++)
             {
                 var origWord = origSentence[i];
-                var word = sentece[i];
+                var word = sentence[i];
 
-                var cands = GetCandsRaw(sentece, i);
+                var cands = GetCandsRaw(sentence, i);
                 if (cands.Count > 0)
                 {
-                    sentece[i] = cands[0];
+                    sentence[i] = cands[0];
                 }
 
                 while (text[origPos ] != origWord[0])
@@ -58,7 +58,7 @@ internal class SpellCorrector : ISpellCorrector
                     origPos++;
                 }
 
-                var fixedWord = sentece[i];
+                var fixedWord = sentence[i];
                 if (fixedWord != word)
                 {
                     for (int j = 0; j < fixedWord.Length; j++)

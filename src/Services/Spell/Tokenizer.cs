@@ -24,7 +24,7 @@ public class Tokenizer
 
     public List<List<string>> Process(string origText)
     {
-        var id2Word = new List<List<string>>();
+        var sentences = new List<List<string>>();
         var sentence = new List<string>();
         int? wordStart = null;
 
@@ -49,7 +49,7 @@ public class Tokenizer
             {
                 if (sentence.Count > 0)
                 {
-                    id2Word.Add(sentence);
+                    sentences.Add(sentence);
                     sentence = new List<string>();
                 }
             }
@@ -63,9 +63,9 @@ public class Tokenizer
 
         if (sentence.Count > 0)
         {
-            id2Word.Add(sentence);
+            sentences.Add(sentence);
         }
 
-        return id2Word;
+        return sentences;
     }
 }
