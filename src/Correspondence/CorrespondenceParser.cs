@@ -41,8 +41,8 @@ internal class CorrespondenceParser : ICorrespondenceParser
         { 24, "I-KPP" }
     };
 
-    static readonly int _windowSize = 512;
-    static readonly int _overlap = 100;
+    const int _windowSize = 512;
+    const int _overlap = 100;
 
     readonly CorrespondenceParserConfig _config;
     readonly Lazy<NerModel> _nerModel;
@@ -181,8 +181,8 @@ internal class CorrespondenceParser : ICorrespondenceParser
     public (List<List<int>> sampleInputIds, List<List<int>> sampleAttentionMask, TokenizationResult
             tokenizedWordsAndWordIds,
             int lastTrimmedWindowResidue)
-        PrepareInput(List<string> inputWords, int windowSize = 512,
-            int overlap = 100)
+        PrepareInput(List<string> inputWords, int windowSize = _windowSize,
+            int overlap = _overlap)
     {
         inputWords = inputWords.Select(word => word.Trim()).ToList();
 
