@@ -81,6 +81,7 @@ internal class ImagesLoader : IImagesLoader
             var mat = Cv2.ImDecode(buffer, ImreadModes.Unchanged);
             
             mats.Add(mat);
+            skBmp.Dispose();
         }
         
         return mats;

@@ -61,8 +61,10 @@ internal class OcrServices : IOcrServices
     /// <inheritdoc />
     public Page RecognizePage(Mat image)
     {
-        image = image.PrepareToOcr();
-        var deskewResult = _deskewer.Deskew(image);
+        var preparedImage = image.PrepareToOcr();
+        var deskewResult = _deskewer.Deskew(preparedImage);
+        if (!ReferenceEquals(preparedImage, image)) preparedImage.Dispose();
+        using var deskewedImage = deskewResult.Image;
         var tablesRecognizeResult = _tableRecognizer.RecognizeTables(deskewResult.Image, RecognizeImageSegments);
         var resultWithoutTables = RecognizeImageSegments(tablesRecognizeResult.ImageWithoutTables);
         
@@ -76,8 +78,10 @@ internal class OcrServices : IOcrServices
     /// <inheritdoc />
     public IReadOnlyList<ITextBlock> RecognizeSegments(Mat image)
     {
-        image = image.PrepareToOcr();
-        var deskewResult = _deskewer.Deskew(image);
+        var preparedImage = image.PrepareToOcr();
+        var deskewResult = _deskewer.Deskew(preparedImage);
+        if (!ReferenceEquals(preparedImage, image)) preparedImage.Dispose();
+        using var deskewedImage = deskewResult.Image;
         var tablesRecognizeResult = _tableRecognizer.RecognizeTables(deskewResult.Image, RecognizeImageSegments);
         var resultWithoutTables = RecognizeImageSegments(tablesRecognizeResult.ImageWithoutTables);
 
@@ -149,8 +153,11 @@ internal class OcrServices : IOcrServices
         }
 
         // Завершаем последнюю линию и параграф
-        currentLines.Add(new Line() { Segments = currentLineSegments.ToArray() });
-        paragraphs.Add(new Paragraph() { Lines = currentLines.ToArray() });
+        if (currentBlockNumber != -1)
+        {
+            currentLines.Add(new Line() { Segments = currentLineSegments.ToArray() });
+            paragraphs.Add(new Paragraph() { Lines = currentLines.ToArray() });
+        }
 
         return paragraphs;
     }

@@ -168,6 +168,7 @@ internal class BoxesSorter
                         removeIndexes.Add(indexi);
                     paragraphs[indexj].AddRange(paragraphs[indexi]);
                     paragraphBoxes[indexj] = BoxesUnion(paragraphs[indexj].Select(lb => lb.Item1).ToList());
+                    break;
                 }
             }
         }

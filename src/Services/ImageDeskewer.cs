@@ -7,15 +7,15 @@ internal class ImageDeskewer : IImageDeskewer
     public DeskewResult Deskew(Mat image)
     {
         // Клонирование изображения для защиты оригинала
-        var cloneImg = image.Clone();
+        using var cloneImg = image.Clone();
 
         // Определение размера ядра на основе стороны изображения
         int minSide = Math.Min(cloneImg.Rows, cloneImg.Cols);
         int kernelSize = Math.Max(minSide / 200, 1);
         if (kernelSize % 2 == 0) kernelSize ++; // Гарантируем нечётность
 
-        var kernel = CreateCircularKernel(kernelSize);
-        var binary = SafeConvertToGrayscale(cloneImg); // Преобразование в оттенки серого
+        using var kernel = CreateCircularKernel(kernelSize);
+        using var binary = SafeConvertToGrayscale(cloneImg); // Преобразование в оттенки серого
 
         // Применяем фильтр размытия (blur) для сглаживания шумов
         // Определяем размер окна размытия. Используем 0,5% от меньшей стороны изображения.
@@ -62,7 +62,8 @@ internal class ImageDeskewer : IImageDeskewer
                 Angle = 0.0f
             };
         var angle = angles[angles.Count / 2];
-        var deskewed = CropBlankSpace(RotateImage(image, angle));
+        using var rotated = RotateImage(image, angle);
+        var deskewed = CropBlankSpace(rotated);
         return new DeskewResult()
         {
             Image = deskewed,
@@ -109,7 +110,7 @@ internal class ImageDeskewer : IImageDeskewer
         if (Math.Abs(angle) < 0.1) return image.Clone();
         // Точка вращения — центр изображения
         Point2f center = new Point2f(image.Width / 2f, image.Height / 2f);
-        Mat rotationMatrix = Cv2.GetRotationMatrix2D(center, angle, 1.0);
+        using Mat rotationMatrix = Cv2.GetRotationMatrix2D(center, angle, 1.0);
 
         // Расчет размеров нового изображения для предотвращения обрезания
         double radAngle = angle * Math.PI / 180;
@@ -133,8 +134,8 @@ internal class ImageDeskewer : IImageDeskewer
 
     private static Mat CropBlankSpace(Mat image)
     {
-        var gray = SafeConvertToGrayscale(image);
-        var binary = new Mat();
+        using var gray = SafeConvertToGrayscale(image);
+        using var binary = new Mat();
         Cv2.Threshold(gray, binary, 1, 255, ThresholdTypes.Binary);
         var boundingRect = Cv2.BoundingRect(binary);
         return new Mat(image, boundingRect); // Возвращаем вырезанную область

@@ -28,7 +28,7 @@ class TablesRecognizer : ITablesRecognizer
 
             if (_options.Debug)
             {
-                var imageCopy = image.Clone();
+                using var imageCopy = image.Clone();
 
                 for (int i = 0; i < joints.Length; i++)
                 {
@@ -46,7 +46,7 @@ class TablesRecognizer : ITablesRecognizer
 
             if (_options.Debug)
             {
-                var imageCopy = image.Clone();
+                using var imageCopy = image.Clone();
                 for (int i = 0; i < filteredJoints.Length; i++)
                 {
                     var joint = filteredJoints[i];
@@ -86,7 +86,7 @@ class TablesRecognizer : ITablesRecognizer
 
             if (_options.Debug)
             {
-                var imageCopy = image.Clone();
+                using var imageCopy = image.Clone();
                 for (int i = 0; i < verticalLines.Count; i++)
                 {
                     var line = verticalLines[i];
@@ -128,7 +128,7 @@ class TablesRecognizer : ITablesRecognizer
 
             if (_options.Debug)
             {
-                var imageCopy = image.Clone();
+                using var imageCopy = image.Clone();
                 for (int i = 0; i < foundTableJoints.Count; i++)
                 {
                     var joint = foundTableJoints[i];
@@ -153,6 +153,7 @@ class TablesRecognizer : ITablesRecognizer
             }
 
             var segments = recognizeSegments(tableImage);
+            tableImage.Dispose();
 
             var table = BuildTable(cellsRects, cellsCoordinates, newVerticalLines, newHorizontalLines);
             BindTextToCells(table, segments);
@@ -173,38 +174,38 @@ class TablesRecognizer : ITablesRecognizer
 
 
         // Thresholding the image
-        Mat img_bin = new Mat();
+        using Mat img_bin = new Mat();
         // Invert the image
         int blockSize = Math.Min(grayscale.Height, grayscale.Width) / 50;
         blockSize += (blockSize + 1) % 2;
         Cv2.AdaptiveThreshold(~grayscale, img_bin, 255, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.Binary, blockSize, 0);
 
-        Mat horizontal = img_bin.Clone();
-        Mat vertical = img_bin.Clone();
+        using Mat horizontal = img_bin.Clone();
+        using Mat vertical = img_bin.Clone();
 
         // Длина для определения таблицы
         int horizontal_size = horizontal.Width / 20;
 
-        Mat horizontalStructure = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(horizontal_size, 1));
+        using Mat horizontalStructure = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(horizontal_size, 1));
 
         // Применение горизонтального шаблона
-        horizontal = IsolateLines(horizontal, horizontalStructure);
+        IsolateLines(horizontal, horizontalStructure);
 
         // Длина для определения таблицы
         var vertical_size = vertical.Height / 50;
 
         // Применение вертикального шаблона
-        Mat verticalStructure = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(1, vertical_size));
-        vertical = IsolateLines(vertical, verticalStructure);
+        using Mat verticalStructure = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(1, vertical_size));
+        IsolateLines(vertical, verticalStructure);
 
         // Создание маски
-        Mat mask = new Mat();
+        using Mat mask = new Mat();
         Cv2.Add(horizontal, vertical, mask);
 
         // Предполагаемые грани таблиц
         Cv2.FindContours(mask, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
-        Mat intersections = new Mat();
+        using Mat intersections = new Mat();
         Cv2.BitwiseAnd(horizontal, vertical, intersections);
 
         // Найти точки соединения всех таблиц
@@ -264,6 +265,7 @@ class TablesRecognizer : ITablesRecognizer
             }
         }
 
+        if (!ReferenceEquals(grayscale, image)) grayscale.Dispose();
         return tables;
     }
 
@@ -286,16 +288,12 @@ class TablesRecognizer : ITablesRecognizer
     }
 
 
-    private Mat IsolateLines(Mat image, Mat structure)
+    private void IsolateLines(Mat image, Mat structure)
     {
-        // Применить эрозию и дилатацию для изоляции линий
-        Mat eroded = new Mat();
-        Cv2.Erode(image, eroded, structure, iterations: 1);
+        // Применить эрозию и дилатацию для изоляции линий (на месте, в копии бинарного изображения)
+        Cv2.Erode(image, image, structure, iterations: 1);
 
-        Mat dilated = new Mat();
-        Cv2.Dilate(eroded, dilated, structure, iterations: 1);
-
-        return dilated;
+        Cv2.Dilate(image, image, structure, iterations: 1);
     }
 
     private (Rect? bbox, OpenCvSharp.Point[] tablePoints) SelectTable(OpenCvSharp.Point[] contour, Mat intersectionsMask)
@@ -321,7 +319,7 @@ class TablesRecognizer : ITablesRecognizer
         // Ограничивающий таблицу прямоугольник
         Rect bbox = Cv2.BoundingRect(polygon);
 
-        Mat searchArea = new Mat(intersectionsMask, bbox);
+        using Mat searchArea = new Mat(intersectionsMask, bbox);
 
         Cv2.FindContours(searchArea, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.CComp, ContourApproximationModes.ApproxSimple);
         if (contours.Length < 6)
@@ -428,6 +426,10 @@ class TablesRecognizer : ITablesRecognizer
             int dx = l.Item2.X - l.Item1.X;
             return (dx != 0) ? (double)(l.Item2.Y - l.Item1.Y) / dx : 0.0;
         }).ToArray();
+
+        // Без линий нечего выравнивать
+        if (slopes.Length == 0)
+            return lines;
 
         // Вычисляем медиану и стандартное отклонение
         double medianSlope = slopes.OrderBy(s => s).ElementAt(slopes.Length / 2);
@@ -822,7 +824,7 @@ class TablesRecognizer : ITablesRecognizer
             return false;
         }
 
-        var submat = new Mat(tableImg, new Rect(x, y, width, height));
+        using var submat = new Mat(tableImg, new Rect(x, y, width, height));
 
         // Определение минимального пробела между p1
         if (submat.Rows < 1 || submat.Cols < 1)
@@ -894,7 +896,7 @@ class TablesRecognizer : ITablesRecognizer
         };
 
         // Вырезаем таблицу, поворачивая изображение
-        var M = Cv2.GetPerspectiveTransform(pts1, pts2);
+        using var M = Cv2.GetPerspectiveTransform(pts1, pts2);
 
         var transformedImage = new Mat();
         Cv2.WarpPerspective(image, transformedImage, M, new Size(cropWidth, cropHeight));
@@ -976,20 +978,20 @@ class TablesRecognizer : ITablesRecognizer
         };
 
         // Вычисляем матрицу трансформации для перспективы
-        var M = Cv2.GetPerspectiveTransform(croppedTablePoints, additionalPoints);
+        using var M = Cv2.GetPerspectiveTransform(croppedTablePoints, additionalPoints);
 
         // Применяем трансформацию к точкам
         var transformedPoints = Cv2.PerspectiveTransform(points.Select(x => new Point2f(x.X, x.Y)).ToArray(), M).Select(x => new OpenCvSharp.Point((int)x.X, (int)x.Y)).ToArray();
 
-        var transformedImage = new Mat();
+        using var transformedImage = new Mat();
         Cv2.WarpPerspective(image, transformedImage, M, new Size(width, height));
 
-        var transformedGrayscale = SafeConvertToGrayscale(transformedImage);
+        using var transformedGrayscale = SafeConvertToGrayscale(transformedImage);
 
         int blockSize = Math.Min(image.Height, image.Width) / 10;
         blockSize += (blockSize + 1) % 2;
 
-        var bwImage = new Mat();
+        using var bwImage = new Mat();
         Cv2.AdaptiveThreshold(transformedGrayscale, bwImage, 255, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.Binary, blockSize, 0);
 
         OpenCvSharp.Point[][] groupedCells = GroupPointsByColumns(transformedPoints).ToArray();
@@ -1098,7 +1100,7 @@ class TablesRecognizer : ITablesRecognizer
         }
 
         // Преобразуем обратно в исходные координаты, чтобы соответствовать другим данным:
-        var inverseM = (Mat)M.Inv(DecompTypes.LU);
+        using var inverseM = (Mat)M.Inv(DecompTypes.LU);
 
         var originalCells = new List<OpenCvSharp.Point[]>();
         foreach (var quad in mergedCells)

@@ -47,6 +47,25 @@ public class DocumentOcrTests
     }
 
     [Fact]
+    public void TiltedTableWhoseJointsLineUpNowhereIsSkipped()
+    {
+        using var page = Cv2.ImRead(StandIns.Draw("tilted.png", PageText));
+        using var rotation = Cv2.GetRotationMatrix2D(new Point2f(page.Width / 2f, page.Height / 2f), 2.7, 1);
+        using var tilted = new Mat();
+        Cv2.WarpAffine(page, tilted, rotation, page.Size(), InterpolationFlags.Linear, BorderTypes.Constant, Scalar.White);
+
+        Assert.Empty(new TablesRecognizer(new()).RecognizeTables(tilted, _ => []).Tables);
+    }
+
+    [Fact]
+    public void BlankPageHasNoTextBlocks()
+    {
+        using var recognizer = Engine.BuildDocumentRecognizer();
+
+        Assert.Empty(Assert.Single(recognizer.RecognizeDocument(StandIns.Draw("blank.png")).Pages).TextBlocks);
+    }
+
+    [Fact]
     public void PdfBytesAndJpegStreamReadAsThePng()
     {
         var expected = Engine.BuildDocumentRecognizer().RecognizeDocument(StandIns.Draw("same.png", PageText)).Text;

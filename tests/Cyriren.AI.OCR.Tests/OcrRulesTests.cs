@@ -41,6 +41,19 @@ public class OcrRulesTests
         Assert.Equal([1, 1, 0, 0, 1, 0], boxes.Select(b => b[6]));
     }
 
+    [Fact]
+    public void SmallParagraphInsideTwoOthersJoinsOnlyOne()
+    {
+        int[] Box(int x, int y, int w) => [x, y, w, 20, 0, 0, 0, 0];
+        // два абзаца-«ступеньки», чьи рамки перекрываются; между ними одно слово
+        var boxes = new[] { Box(0, 0, 400), Box(0, 30, 100), Box(0, 60, 100), Box(0, 90, 100),
+            Box(300, 45, 100), Box(300, 75, 100), Box(300, 105, 100), Box(0, 135, 400), Box(170, 70, 60) };
+
+        var (order, _) = new BoxesSorter().OrderBoxes(boxes);
+
+        Assert.Equal(Enumerable.Range(0, boxes.Length), order.Order());
+    }
+
     [Theory]
     [InlineData(new byte[] { 0x49, 0x49, 0x2A, 0x00, 0, 0, 0, 0 })]
     [InlineData(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 })]
