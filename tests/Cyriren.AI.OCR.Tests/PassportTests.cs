@@ -77,6 +77,20 @@ public class PassportTests
     }
 
     [Fact]
+    public void PhotoWithOnlySmallLightSpotsIsLocalizedAsItIs()
+    {
+        StandIns.Use();
+        // тёмное фото с 16 светлыми пятнами: вместе больше 5% кадра, каждое меньше 1%
+        using var photo = new Mat(1000, 1000, MatType.CV_8UC3, Scalar.Black);
+        for (var i = 0; i < 16; i++)
+            Cv2.Rectangle(photo, new Rect(90 + i % 4 * 250, 90 + i / 4 * 250, 80, 80), Scalar.White, -1);
+
+        var localized = new FixDocuments.Localizer.ImageLocalizer(new()).Localize(photo);
+
+        Assert.Same(photo, Assert.Single(localized));
+    }
+
+    [Fact]
     public void LongSegmentIsSplitAtWideWhiteGaps()
     {
         StandIns.Use();

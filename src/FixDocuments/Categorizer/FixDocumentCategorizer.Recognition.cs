@@ -14,7 +14,7 @@ internal partial class FixDocumentCategorizer
 	{
 		var (height, width) = (inputShape[0], inputShape[1]);
 		var scale = Math.Min(height / (float)image.Height, width / (float)image.Width);
-		var resized = new Mat();
+		using var resized = new Mat();
 		Cv2.Resize(image, resized, new Size(Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale))), 0, 0, InterpolationFlags.Cubic);
 
 		var (top, left) = alignment == "corner" ? (0, 0) : ((height - resized.Height) / 2, (width - resized.Width) / 2);

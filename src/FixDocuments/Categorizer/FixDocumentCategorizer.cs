@@ -506,6 +506,7 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 		{
 			var pre = PreprocessImage(part, modelParameters.InputShape, "corner", 0, 1, 2);
 			imgInputs.Add(pre);
+			part.Dispose();
 		}
 
 		var flatInput = imgInputs.SelectMany(x => x).ToArray();
@@ -544,7 +545,7 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 		foreach (var idx in zeroStdIndices)
 		{
 			toDelIdx.Add(idx + halfLen);
-			toDelIdx.Add(idx + halfLen + sums.Length);
+			toDelIdx.Add(idx);
 		}
 
 		var filteredResult = new List<float[]>();

@@ -49,7 +49,7 @@ internal class ImageLocalizer : IImageLocalizer
         var outputMats = new List<Mat>();
         foreach (var contour in contours)
         {
-            Mat mask = FilterMaskContour(maskBig, contour);
+            using Mat mask = FilterMaskContour(maskBig, contour);
             Mat fixedPerspectiveImage = FixPerspective(
                 image,
                 mask,
@@ -59,7 +59,7 @@ internal class ImageLocalizer : IImageLocalizer
 
             if (debug)
             {
-                var grayMask = new Mat();
+                using var grayMask = new Mat();
                 Cv2.CvtColor(maskBig * 255, grayMask, ColorConversionCodes.GRAY2BGR);
                 grayMask.SaveToDebugFolder("localized");
             }
@@ -67,6 +67,7 @@ internal class ImageLocalizer : IImageLocalizer
             outputMats.Add(fixedPerspectiveImage);
         }
 
+        maskBig.Dispose();
         return outputMats.ToArray();
     }
 
@@ -77,7 +78,7 @@ internal class ImageLocalizer : IImageLocalizer
             return null;
         }
 
-        var onlyContourMask = new Mat(mask.Size(), mask.Type(), Scalar.Black);
+        using var onlyContourMask = new Mat(mask.Size(), mask.Type(), Scalar.Black);
         Cv2.FillPoly(
             onlyContourMask,
             [contour],
@@ -111,7 +112,7 @@ internal class ImageLocalizer : IImageLocalizer
         bool debug)
     {
         // Step 1: Resize image into UNet network input height/width
-        var resized = new Mat();
+        using var resized = new Mat();
         Cv2.Resize(img, resized, inputShape, 0, 0, InterpolationFlags.Area);
 
         // Step 2: Convert image to tensor
@@ -146,7 +147,7 @@ internal class ImageLocalizer : IImageLocalizer
         if (debug)
         {
             // Multiple by 255 here to make mask match it's color more
-            var grayMask = new Mat();
+            using var grayMask = new Mat();
             Cv2.CvtColor(mask * 255, grayMask, ColorConversionCodes.GRAY2BGR);
             grayMask.SaveToDebugFolder("mask");
         }
@@ -156,6 +157,7 @@ internal class ImageLocalizer : IImageLocalizer
         if (contours.Length == 0 || (double)Cv2.CountNonZero(mask) / mask.Total() < 0.05)
         {
             // mask is not big enough
+            mask.Dispose();
             return (null, null);
         }
 
@@ -172,6 +174,13 @@ internal class ImageLocalizer : IImageLocalizer
             )
             .ToList();
 
+        if (goodContours.Count == 0)
+        {
+            // no contour is big enough
+            mask.Dispose();
+            return (null, null);
+        }
+
         Cv2.Resize(mask, mask, new Size(0, 0), 1 / koef[1], 1 / koef[0], InterpolationFlags.Cubic);
 
         return (goodContours, mask);
@@ -187,7 +196,7 @@ internal class ImageLocalizer : IImageLocalizer
             .Points()
             .Select(p => new Point((int)p.X, (int)p.Y))
             .ToArray());
-        Mat crop = CropSegment(mask, ordered_bbox, true);
+        using Mat crop = CropSegment(mask, ordered_bbox, true);
 
         // if bbox covers more than 95% of mask than fix perspective using it
         if (((double)(2 * Cv2.CountNonZero(crop) - Cv2.CountNonZero(mask)) / (crop.Width * crop.Height) > 0.95)
@@ -297,7 +306,7 @@ internal class ImageLocalizer : IImageLocalizer
         };
 
         // Compute the perspective transform matrix or rectangle and then apply it
-        Mat M = Cv2.GetPerspectiveTransform(Array.ConvertAll(rect, p => new Point2f(p.X, p.Y)), dst);
+        using Mat M = Cv2.GetPerspectiveTransform(Array.ConvertAll(rect, p => new Point2f(p.X, p.Y)), dst);
         var warped = new Mat();
         Cv2.WarpPerspective(image, warped, M, new Size(newW, newH));
 
