@@ -80,7 +80,7 @@ internal partial class FixDocumentCategorizer : IFixDocumentCategorizer
 
 		if (debug)
 		{
-			var markup = image.Clone();
+			using var markup = image.Clone();
 			foreach (var category in result)
 			{
 				for (var i = 0; i < category.Value.Count; i++)
