@@ -228,4 +228,12 @@ internal class CorrespondenceParser : ICorrespondenceParser
             return res;
         }
     }
+
+    /// <inheritdoc/>
+    public void Dispose()
+    {
+        _ocr.Dispose();
+        if (_nerModel.IsValueCreated)
+            _nerModel.Value.Dispose();
+    }
 }

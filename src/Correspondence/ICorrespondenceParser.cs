@@ -3,7 +3,7 @@ namespace Cyriren.AI.OCR.Correspondence;
 /// <summary>
 /// Разбор деловых писем
 /// </summary>
-public interface ICorrespondenceParser
+public interface ICorrespondenceParser : IDisposable
 {
     /// <summary>
     /// Разобрать письмо из массива байтов файла; null, если это не деловое письмо

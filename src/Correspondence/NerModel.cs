@@ -3,7 +3,7 @@ using Microsoft.ML.OnnxRuntime.Tensors;
 
 namespace Cyriren.AI.OCR.Correspondence;
 
-internal class NerModel
+internal class NerModel : IDisposable
 {
     readonly InferenceSession _session;
 
@@ -37,4 +37,6 @@ internal class NerModel
         long[] shapeArr = raw.GetTensorTypeAndShape().Shape;
         return new DenseTensor<float>(logits.AsMemory(), shapeArr.Select(x => (int)x).ToArray());
     }
+
+    public void Dispose() => _session.Dispose();
 }

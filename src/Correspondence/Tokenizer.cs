@@ -48,7 +48,7 @@ namespace Cyriren.AI.OCR.Correspondence {
 
                 var tempTokens = _sentencePiece
                     .EncodeToIds(text[i], considerPreTokenization: true, considerNormalization: true)
-                    .Select(id => id + _fairseqOffset)
+                    .Select(id => id == _sentencePiece.UnknownId ? _specialTokens["<unk>"] : id + _fairseqOffset)
                     .ToList();
 
                 inputTokens.AddRange(tempTokens);

@@ -33,6 +33,17 @@ public class CorrespondenceRulesTests
     }
 
     [Fact]
+    public void CharacterOutsideTheVocabularyIsTheUnknownTokenAndIsAttended()
+    {
+        var tokenizer = new Tokenizer(typeof(Tokenizer).GetResourceStream("Resources/sentencepiece.bpe.model"));
+
+        var result = tokenizer.Tokenize(["☃"]);
+
+        Assert.Contains(3, result.InputIds);
+        Assert.All(result.AttentionMask, m => Assert.Equal(1, m));
+    }
+
+    [Fact]
     public void NaiveBayesPredictsTheClassWhoseWordsTheTextHas()
     {
         var bow = new BagOfWords(3, ["письмо", "уважаемый", "цена"], ["и"]);

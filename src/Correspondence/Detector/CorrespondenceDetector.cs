@@ -28,7 +28,7 @@ namespace Cyriren.AI.OCR.Correspondence.Detector {
         
         private CorrespondenceDetectorModelContainer PrepareLetterClassifierPipeline(string configPath)
         {
-            var configStream = GetType().GetResourceStream(configPath);
+            using var configStream = GetType().GetResourceStream(configPath);
 
             var config = JsonSerializer.Deserialize<CorrespondenceDetectorConfig>(configStream, _jsonOptions);
 
