@@ -35,7 +35,7 @@ public class CorrespondenceRulesTests
     [Fact]
     public void CharacterOutsideTheVocabularyIsTheUnknownTokenAndIsAttended()
     {
-        var tokenizer = new Tokenizer(typeof(Tokenizer).GetResourceStream("Resources/sentencepiece.bpe.model"));
+        var tokenizer = new Tokenizer(typeof(Tokenizer).GetResourceStream("Resources/sentencepiece.bpe.model")!);
 
         var result = tokenizer.Tokenize(["☃"]);
 
