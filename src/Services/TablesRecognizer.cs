@@ -290,7 +290,7 @@ class TablesRecognizer : ITablesRecognizer
 
     private void IsolateLines(Mat image, Mat structure)
     {
-        // Применить эрозию и дилатацию для изоляции линий (на месте, в копии бинарного изображения)
+        // Применить эрозию и дилатацию для изоляции линий
         Cv2.Erode(image, image, structure, iterations: 1);
 
         Cv2.Dilate(image, image, structure, iterations: 1);
